@@ -1,0 +1,18 @@
+using Godot;
+
+public partial class Walls : Node3D
+{
+    const int TOTAL_NUM_WALLS = 6;
+    public Wall[] m_walls = new Wall[TOTAL_NUM_WALLS];
+
+    public override void _Ready()
+    {
+        // Each SIDE value used as an index must be 0 to 5, or this assignment throws.
+        m_walls[(int)SIDE.WEST] = (Wall)GetNode("West");
+        m_walls[(int)SIDE.EAST] = (Wall)GetNode("East");
+        m_walls[(int)SIDE.SOUTH] = (Wall)GetNode("South");
+        m_walls[(int)SIDE.NORTH] = (Wall)GetNode("North");
+        m_walls[(int)SIDE.BOTTOM] = (Wall)GetNode("Bottom");
+        m_walls[(int)SIDE.TOP] = (Wall)GetNode("Top");
+    }
+}

@@ -1,11 +1,7 @@
 using Godot;
 using System;
 using System.Buffers.Binary;
-using SharpGLTF.Geometry;
-using SharpGLTF.Materials;
 using SharpGLTF.Schema2;
-using SharpGLTF.Scenes;
-using SharpGLTF.Runtime;
 using System.Data.SqlTypes;
 
 

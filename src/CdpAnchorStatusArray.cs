@@ -2,11 +2,7 @@ using Godot;
 using System;
 using System.Buffers.Binary;
 using System.Collections.Generic;
-using SharpGLTF.Geometry;
-using SharpGLTF.Materials;
 using SharpGLTF.Schema2;
-using SharpGLTF.Scenes;
-using SharpGLTF.Runtime;
 using System.Data.SqlTypes;
 
 

@@ -3,11 +3,7 @@ using System;
 using System.Buffers.Binary;
 using System.Data;
 using System.Text;
-using SharpGLTF.Geometry;
-using SharpGLTF.Materials;
 using SharpGLTF.Schema2;
-using SharpGLTF.Scenes;
-using SharpGLTF.Runtime;
 using System.Data.SqlTypes;
 
 

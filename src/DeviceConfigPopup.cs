@@ -1023,7 +1023,7 @@ public partial class DeviceConfigPopup : Popup, IDeviceLinked {
     */
     private bool IsDeviceShowingSerialNumber() {
         // The state names which device kinds show labels, so the answer depends on whether this
-        // device is an anchor. SHOW_NONE, and a state naming only the other kind, fall through to
+        // device is an anchor. HIDE_ALL, and a state naming only the other kind, fall through to
         // false.
         switch (m_settings.m_show_serial_numbers) {
             case DEVICE_SERIAL_NUMBERS_VISIBILITY_STATE.SHOW_ALL:
@@ -1076,17 +1076,17 @@ public partial class DeviceConfigPopup : Popup, IDeviceLinked {
                 );
             } else {
                 // Hiding an anchor's label keeps the tag half. SHOW_ALL or SHOW_ONLY_TAGS becomes
-                // SHOW_ONLY_TAGS, and anything else becomes SHOW_NONE.
+                // SHOW_ONLY_TAGS, and anything else becomes HIDE_ALL.
                 m_settings.m_show_serial_numbers = (
                     current_visibility_state == DEVICE_SERIAL_NUMBERS_VISIBILITY_STATE.SHOW_ALL
                     || current_visibility_state == DEVICE_SERIAL_NUMBERS_VISIBILITY_STATE.SHOW_ONLY_TAGS
                         ? DEVICE_SERIAL_NUMBERS_VISIBILITY_STATE.SHOW_ONLY_TAGS
-                        : DEVICE_SERIAL_NUMBERS_VISIBILITY_STATE.SHOW_NONE
+                        : DEVICE_SERIAL_NUMBERS_VISIBILITY_STATE.HIDE_ALL
                 );
             }
         } else { // Tag update logic
             // Turning a tag's label on keeps the anchor half too. SHOW_ALL or SHOW_ONLY_ANCHORS
-            // becomes SHOW_ALL, and SHOW_ONLY_TAGS or SHOW_NONE becomes SHOW_ONLY_TAGS.
+            // becomes SHOW_ALL, and SHOW_ONLY_TAGS or HIDE_ALL becomes SHOW_ONLY_TAGS.
             if (is_to_show) {
                 m_settings.m_show_serial_numbers = (
                     current_visibility_state == DEVICE_SERIAL_NUMBERS_VISIBILITY_STATE.SHOW_ALL
@@ -1097,13 +1097,13 @@ public partial class DeviceConfigPopup : Popup, IDeviceLinked {
             } else {
                 // Turning a tag's label off keeps the anchor half of the state. SHOW_ALL or
                 // SHOW_ONLY_ANCHORS becomes SHOW_ONLY_ANCHORS, and anything else becomes
-                // SHOW_NONE. The enum holds both kinds of device in one value, so each branch must
+                // HIDE_ALL. The enum holds both kinds of device in one value, so each branch must
                 // keep the other kind's visibility as it found it.
                 m_settings.m_show_serial_numbers = (
                     current_visibility_state == DEVICE_SERIAL_NUMBERS_VISIBILITY_STATE.SHOW_ALL
                     || current_visibility_state == DEVICE_SERIAL_NUMBERS_VISIBILITY_STATE.SHOW_ONLY_ANCHORS
                         ? DEVICE_SERIAL_NUMBERS_VISIBILITY_STATE.SHOW_ONLY_ANCHORS
-                        : DEVICE_SERIAL_NUMBERS_VISIBILITY_STATE.SHOW_NONE
+                        : DEVICE_SERIAL_NUMBERS_VISIBILITY_STATE.HIDE_ALL
                 );
             }
         }

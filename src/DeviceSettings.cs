@@ -5,6 +5,15 @@ using System.Reflection;
 using System.Linq;
 using Godot;
 
+// Which devices show their serial number labels; saved by name
+public enum DEVICE_SERIAL_NUMBERS_VISIBILITY_STATE
+{
+    SHOW_ALL,
+    SHOW_ONLY_TAGS,
+    SHOW_ONLY_ANCHORS,
+    HIDE_ALL
+}
+
 // Class to store information about the settings for a device
 public class DeviceSettings
 {

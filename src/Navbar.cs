@@ -1117,6 +1117,36 @@ public partial class Navbar : Control
         }
     }
 
+    /// <summary>
+    /// The open popup of type T linked to the provided serial number, or null if there is none.
+    /// </summary>
+    public Popup GetExistingDeviceLinkedPopup<T>(uint serial_number) where T : IDeviceLinked
+    {
+        foreach (Popup popup in m_popup_handler.m_popups)
+        {
+            if (popup is T linked_popup && linked_popup.m_device_serial_num == serial_number)
+            {
+                return popup;
+            }
+        }
+        return null;
+    }
+
+    /// <summary>
+    /// The open popup of type T linked to the provided object name, or null if there is none.
+    /// </summary>
+    public Popup GetExistingObjectLinkedPopup<T>(string name) where T : IObjectLinked
+    {
+        foreach (Popup popup in m_popup_handler.m_popups)
+        {
+            if (popup is T linked_popup && linked_popup.m_object_name == name)
+            {
+                return popup;
+            }
+        }
+        return null;
+    }
+
     public void OpenObjectLinkedPopup<T>(string name, Popup new_popup) where T : IObjectLinked
     {
         Popup existing_popup = GetExistingObjectLinkedPopup<T>(name);

@@ -218,8 +218,8 @@ public partial class NetworkManager : Node
 
   private bool IsConfigReceiver(string ipAddr, ushort port, string iface)
   {
-    return ipAddr == NetworkInformation.CONFIG_IP_ADDRESS 
-      && port == NetworkInformation.CONFIG_PORT
+    return ipAddr == StreamAnnounceReceiver.CONFIG_IP_ADDRESS 
+      && port == StreamAnnounceReceiver.CONFIG_PORT
       && iface == "0.0.0.0";
   }
 

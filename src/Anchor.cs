@@ -16,7 +16,7 @@ public partial class Anchor : Device
 
 	public override void _Ready()
 	{
-		base.m_inactive_time = 10.0f;
+		base.m_inactive_time = 10;
 
 		base.m_default_color = Colors.ANCHOR_ACTIVE;
 
@@ -47,7 +47,7 @@ public partial class Anchor : Device
 		base.m_label = GetNode<DeviceLabel>("Label");
 		m_label.SetScale(m_devices.m_serial_number_size_scale);
 
-		SetColor(m_default_color);
+		SetColor(m_default_color, Colors.DEFAULT_PRIORITY);
 		SetDefaultLabelVisiblityBasedOnSettings();
 	}
 

@@ -511,7 +511,7 @@ public partial class Camera3D : Godot.Camera3D
         Transform = new Transform3D(rotation_basis, new_position);
     }
 
-    public void ZoomIn(float zoom_factor)
+    public void ZoomIn(float zoom_factor = ZOOM_FACTOR)
     {
         var local_scale = Math.Abs(this.Position.DistanceTo(m_center.Position) * DISTANCE_SCALE) + 1;
         // Size shrinks with no lower bound here, so repeated zooming in orthographic mode can push
@@ -521,7 +521,7 @@ public partial class Camera3D : Godot.Camera3D
         Position -= zoom_factor * Basis.Z * local_scale;
     }
 
-    public void ZoomOut(float zoom_factor)
+    public void ZoomOut(float zoom_factor = ZOOM_FACTOR)
     {
         var local_scale = Math.Abs(this.Position.DistanceTo(m_center.Position) * DISTANCE_SCALE) + 1;
         Size += zoom_factor * PERSP_TO_ORTHO_RATIO * local_scale;

@@ -49,13 +49,13 @@ public partial class Device : Node3D, IFocusable
 	/// <param name="color_priority"></param>
 	public virtual void SetColor(Color color, int color_priority)
 	{
-		if (color_priority == Priority.DEFAULT) { m_default_color = color; }
+		if (color_priority == Colors.DEFAULT_PRIORITY) { m_default_color = color; }
 		// Equal priority also repaints, so a colour can be replaced at its own level; a lower
 		// priority is ignored apart from the default colour kept above.
 		if (color_priority >= m_current_color_priority)
 		{
 			m_current_color_priority = color_priority;
-			if (color_priority == Priority.CUSTOM) { m_settings.m_custom_color.SetCustomColor(color); }
+			if (color_priority == Colors.CUSTOM_COLOR_PRIORITY) { m_settings.m_custom_color.SetCustomColor(color); }
 			m_current_color = color;
 
 			// The material is edited in place and reassigned, and a fresh one is made only when
@@ -182,7 +182,7 @@ public partial class Device : Node3D, IFocusable
 	{
 		// This sets the default colour, but it only shows when no custom or CDP colour sits above
 		// it.
-		SetColor(Colors.INACTIVE, Priority.DEFAULT);
+		SetColor(Colors.INACTIVE, Colors.DEFAULT_PRIORITY);
 	}
 	/// <summary>
 	/// Restarts the timer (resets time and starts again)(will run the Inactive method after the time is up)
@@ -204,19 +204,19 @@ public partial class Device : Node3D, IFocusable
 	{
 		if (verbose) { m_message_window.Print("Clearing CDP Color From Device " + SerialNumber.ToString(m_serial_number), Colors.INFO_MESSAGE_COLOR); }
 		// Only a CDP colour is cleared; custom or default colours already showing are left alone.
-		if (m_current_color_priority == Priority.CDP)
+		if (m_current_color_priority == Colors.PACKET_DATA_PRIORITY)
 		{
 			if (m_settings.m_using_custom_color)
 			{
 				// Priority is lowered first, because SetColor ignores anything below the current
 				// priority and would drop the fallback colour.
-				SetColorPriority(Priority.CUSTOM);
-				SetColor(m_settings.m_custom_color.GetCustomColor(), Priority.CUSTOM);
+				SetColorPriority(Colors.CUSTOM_COLOR_PRIORITY);
+				SetColor(m_settings.m_custom_color.GetCustomColor(), Colors.CUSTOM_COLOR_PRIORITY);
 			}
 			else
 			{
-				SetColorPriority(Priority.DEFAULT);
-				SetColor(m_default_color, Priority.DEFAULT);
+				SetColorPriority(Colors.DEFAULT_PRIORITY);
+				SetColor(m_default_color, Colors.DEFAULT_PRIORITY);
 			}
 		}
 	}
@@ -229,14 +229,14 @@ public partial class Device : Node3D, IFocusable
 		m_settings.m_using_custom_color = use_custom_color;
 		if (use_custom_color)
 		{
-			SetColor(m_settings.m_custom_color.GetCustomColor(), Priority.CUSTOM);
+			SetColor(m_settings.m_custom_color.GetCustomColor(), Colors.CUSTOM_COLOR_PRIORITY);
 		}
-		else if (m_current_color_priority == Priority.CUSTOM)
+		else if (m_current_color_priority == Colors.CUSTOM_COLOR_PRIORITY)
 		{
 			// Same order as in ClearPacketColor: dropping the priority first lets the default
 			// colour replace the custom one.
-			SetColorPriority(Priority.DEFAULT);
-			SetColor(m_default_color, Priority.DEFAULT);
+			SetColorPriority(Colors.DEFAULT_PRIORITY);
+			SetColor(m_default_color, Colors.DEFAULT_PRIORITY);
 		}
 	}
 	/// <summary>

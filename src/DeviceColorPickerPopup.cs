@@ -23,7 +23,7 @@ public partial class DeviceColorPickerPopup : ColorPickerPopup, IDeviceLinked
 				// properties, so later edits to m_device_serial_num move the key check but not
 				// this lookup.
 				Device device = devices.m_device_dict[serial_number];
-				device.SetColor(color);
+				device.SetColor(color, Colors.CUSTOM_COLOR_PRIORITY);
 
 				// Set the override in the device settings
 				device.m_settings.m_custom_color.SetCustomColor(color);

@@ -4,7 +4,7 @@ using Godot;
 public partial class DeviceFlagsPopup : Popup, IDeviceLinked
 {
     public uint m_device_serial_num { get; set; }
-    private Color FONT_COLOR = Colors.Black;
+    private Color FONT_COLOR = Godot.Colors.Black;
 
     /// <summary>
     /// Bit masks tested against the device status flags word; bit 0 means powered, bit 1 means

@@ -351,11 +351,11 @@ public partial class DeviceManager : Node3D
         }
         // No wait for a v0 cdp color packet to update visual state
         if (device.m_settings.m_using_custom_color)
-            device.SetColor(device.m_settings.m_custom_color.GetCustomColor(), (int)Device.Priority.SINGLE_ANCHOR);
+            device.SetColor(device.m_settings.m_custom_color.GetCustomColor(), Colors.CUSTOM_COLOR_PRIORITY);
         else
         {
             device.ToggleCustomColor(false);
-            device.SetColor(device.m_default_color, (int)Device.Priority.DEFAULT);
+            device.SetColor(device.m_default_color, Colors.DEFAULT_PRIORITY);
         }
         // Set the vantage point of this device's custom color
         device.m_settings.m_custom_color.SetBelongsToAnchor(device is Anchor);
@@ -502,17 +502,17 @@ public partial class DeviceManager : Node3D
             // Is in focus
             if (serial == m_heatmap_focused_device_serial)
             {
-                device.SetColor(CalculateHeatmapColor(1.0f), (int)Device.Priority.HEATMAP);
+                device.SetColor(CalculateHeatmapColor(1.0f), Colors.CUSTOM_MODE_PRIORITY);
             }
             // No status data
             else if (!m_anchor_status_data.ContainsKey(serial))
             {
-                device.SetColor(Colors.INACTIVE, (int)Device.Priority.HEATMAP);
+                device.SetColor(Colors.INACTIVE, Colors.CUSTOM_MODE_PRIORITY);
             }
             // Anchor status is not good
             else if (m_anchor_status_data[serial].mStatus != CdpAnchorStatus.ANCHOR_STATUS__GOOD)
             {
-                device.SetColor(Colors.BAD, (int)Device.Priority.HEATMAP);
+                device.SetColor(Colors.BAD, Colors.CUSTOM_MODE_PRIORITY);
             }
             // Anchor status is good
             else 
@@ -542,7 +542,7 @@ public partial class DeviceManager : Node3D
                 // Calculate the chosen heatmap color for the quality value
                 float percentage = (float)m_average_quality_data[serial].GetAverage() / 
                     (float)m_average_quality_data[m_max_quality_serial].GetAverage();
-                device.SetColor(CalculateHeatmapColor(percentage), (int)Device.Priority.HEATMAP);
+                device.SetColor(CalculateHeatmapColor(percentage), Colors.CUSTOM_MODE_PRIORITY);
             }
         }
         // Clear out old data
@@ -709,7 +709,7 @@ public partial class DeviceManager : Node3D
 		m_device_mutex.Unlock();
 		if (wasFound && device is not null)
 		{
-			device.CallDeferred(Device.MethodName.SetColor, deviceColor.GetColorObject(), (int)Device.Priority.CDP_PACKET);
+			device.CallDeferred(Device.MethodName.SetColor, deviceColor.GetColorObject(), Colors.PACKET_DATA_PRIORITY);
 		}
     }
     public void SetIgnoreUnconfiguredDevices(bool to_ignore)
@@ -790,13 +790,13 @@ public partial class DeviceManager : Node3D
                 {
                     // The colour priority is restored before the colour is set, because the
                     // heatmap colour sits at a higher priority and would otherwise stay on top.
-                    device.SetColorPriority((int)Device.Priority.SINGLE_ANCHOR);
-                    device.SetColor(device.m_settings.m_custom_color.GetCustomColor(), (int)Device.Priority.SINGLE_ANCHOR);
+                    device.SetColorPriority(Colors.CUSTOM_COLOR_PRIORITY);
+                    device.SetColor(device.m_settings.m_custom_color.GetCustomColor(), Colors.CUSTOM_COLOR_PRIORITY);
                 }
                 else
                 {
-                    device.SetColorPriority((int)Device.Priority.DEFAULT);
-                    device.SetColor(device.m_default_color, (int)Device.Priority.DEFAULT);
+                    device.SetColorPriority(Colors.DEFAULT_PRIORITY);
+                    device.SetColor(device.m_default_color, Colors.DEFAULT_PRIORITY);
                 }
             }
             m_device_mutex.Unlock();

@@ -629,7 +629,7 @@ public partial class DeviceSettingsPopup : Popup
         HBoxContainer device_color_container = m_panel.CreateHBox(new Vector2(300, 300), VERTICAL_SEPARATION);
         Button clear_all_cdid_button = m_panel.CreateButton("Clear All CDP Color", () => {
             // Clears every packet-set colour and refreshes the UI in the same call.
-            m_device_manager.ClearAllPacketColor(immediately_update_ui_as_well: true);
+            m_device_manager.ClearAllPacketColor(verbose: true);
         });
         clear_all_cdid_button.SizeFlagsHorizontal = Control.SizeFlags.Fill;
         device_color_container.AddChild(clear_all_cdid_button);

@@ -173,7 +173,7 @@ public partial class Gizmo : Node3D
 
 	/// <summary>
 	/// The raycast ignores the wall the camera will sit in front of, so the focus point lies on the
-	/// scene behind it. This relies on m_wall_rids being ordered by the BoundaryPlane values. An
+	/// scene behind it. This relies on m_wall_rids being ordered by the BoundaryGrid.WALLS values. An
 	/// axis with no match leaves the index at -1, which keeps every wall.
 	/// </summary>
 	private Godot.Collections.Array<Rid> ExcludedWalls(Vector3.Axis axis, bool negative)
@@ -184,33 +184,33 @@ public partial class Gizmo : Node3D
 		{
 			if (!negative)
 			{
-				excluded_index = (int)BoundaryGrid.BoundaryPlane.PositiveX;
+				excluded_index = (int)BoundaryGrid.WALLS.NORTH;
 			}
 			else
 			{
-				excluded_index = (int)BoundaryGrid.BoundaryPlane.NegativeX;
+				excluded_index = (int)BoundaryGrid.WALLS.SOUTH;
 			}
 		}
 		else if (axis == Vector3.Axis.Y)
 		{
 			if (!negative)
 			{
-				excluded_index = (int)BoundaryGrid.BoundaryPlane.PositiveY;
+				excluded_index = (int)BoundaryGrid.WALLS.TOP;
 			}
 			else
 			{
-				excluded_index = (int)BoundaryGrid.BoundaryPlane.NegativeY;
+				excluded_index = (int)BoundaryGrid.WALLS.BOTTOM;
 			}
 		}
 		else if (axis == Vector3.Axis.Z)
 		{
 			if (!negative)
 			{
-				excluded_index = (int)BoundaryGrid.BoundaryPlane.PositiveZ;
+				excluded_index = (int)BoundaryGrid.WALLS.EAST;
 			}
 			else
 			{
-				excluded_index = (int)BoundaryGrid.BoundaryPlane.NegativeZ;
+				excluded_index = (int)BoundaryGrid.WALLS.WEST;
 			}
 		}
 

@@ -60,7 +60,7 @@ public partial class ImportObjectPopup : Popup
         VBoxContainer type_name_box = new();
         type_name_box.AddChild(
             m_panel.CreateLabel("Object Type:", FONT_COLOR),
-            internalMode: Node.InternalMode.Disabled
+            @internal: Node.InternalMode.Disabled
         );
 
         m_type_dropdown = new OptionButton();
@@ -70,7 +70,7 @@ public partial class ImportObjectPopup : Popup
 
         m_type_dropdown.ItemSelected += (long index) => {
             // Clean up previous selection
-            m_objects.SetObjectType(VISUALIZATION_OBJECT_NAME, (Object3D.ObjectType)m_type_dropdown.GetItemId(m_type_dropdown.Selected), track: false);
+            m_objects.SetObjectType(VISUALIZATION_OBJECT_NAME, (Object3D.ObjectType)m_type_dropdown.GetItemId(m_type_dropdown.Selected), false);
 
             // Must run before m_prev_type_selected is updated. IsDefaultName checks the name
             // against the old type, so only an untouched default name gets replaced.
@@ -90,14 +90,14 @@ public partial class ImportObjectPopup : Popup
             // entries.
             m_asset_dropdown.Clear();
 
-            if(m_prev_type_selected == (int)Object3D.ObjectType.EXTERNAL_IMAGE) {
+            if(m_prev_type_selected == (int)Object3D.ObjectType.Image) {
                 m_asset_dropdown.AddItem("Import New Asset", NEW_ASSET_ID);
                 foreach(string path in m_config_loader.GetImageAssets()){
                    m_asset_dropdown.AddItem(path);
                 }
             }
 
-            else if(m_prev_type_selected == (int)Object3D.ObjectType.EXTERNAL_MODEL) {
+            else if(m_prev_type_selected == (int)Object3D.ObjectType.Custom) {
                 m_asset_dropdown.AddItem("Import New Asset", NEW_ASSET_ID);
                 foreach(string path in m_config_loader.GetModelAssets()){
                     m_asset_dropdown.AddItem(path);
@@ -111,12 +111,12 @@ public partial class ImportObjectPopup : Popup
 
         type_name_box.AddChild(
             m_type_dropdown,
-            internalMode: Node.InternalMode.Disabled
+            @internal: Node.InternalMode.Disabled
         );
 
         type_name_box.AddChild(
             m_panel.CreateLabel("Color:", FONT_COLOR),
-            internalMode: Node.InternalMode.Disabled
+            @internal: Node.InternalMode.Disabled
         );
 
         Panel background = new Panel();
@@ -141,13 +141,13 @@ public partial class ImportObjectPopup : Popup
 
         type_name_box.AddChild(
             background,
-            internalMode: Node.InternalMode.Disabled
+            @internal: Node.InternalMode.Disabled
         );
 
         //  Name
         type_name_box.AddChild(
         m_panel.CreateLabel("Name:", FONT_COLOR),
-            internalMode: Node.InternalMode.Disabled
+            @internal: Node.InternalMode.Disabled
         );
 
         m_name_textbox = new LineEdit();
@@ -158,7 +158,7 @@ public partial class ImportObjectPopup : Popup
 
         type_name_box.AddChild(
             m_name_textbox,
-            internalMode: Node.InternalMode.Disabled
+            @internal: Node.InternalMode.Disabled
         );
 
         // Transform
@@ -166,14 +166,14 @@ public partial class ImportObjectPopup : Popup
 
         transform.AddChild(
             m_panel.CreateLabel("Position:", FONT_COLOR),
-            internalMode: Node.InternalMode.Disabled
+            @internal: Node.InternalMode.Disabled
         );
 
         HBoxContainer position_values = new();
         // Position X
         position_values.AddChild(
             m_panel.CreateLabel("X:", Colors.RED),
-            internalMode: Node.InternalMode.Disabled
+            @internal: Node.InternalMode.Disabled
         );
 
         m_pos_x_textbox = CreateCoordTextbox("0",
@@ -189,13 +189,13 @@ public partial class ImportObjectPopup : Popup
 
         position_values.AddChild(
             m_pos_x_textbox,
-            internalMode: Node.InternalMode.Disabled
+            @internal: Node.InternalMode.Disabled
         );
 
         // Position Y
         position_values.AddChild(
             m_panel.CreateLabel("Y:", Colors.GREEN),
-            internalMode: Node.InternalMode.Disabled
+            @internal: Node.InternalMode.Disabled
         );
 
         m_pos_y_textbox = CreateCoordTextbox("0",
@@ -211,13 +211,13 @@ public partial class ImportObjectPopup : Popup
 
         position_values.AddChild(
             m_pos_y_textbox,
-            internalMode: Node.InternalMode.Disabled
+            @internal: Node.InternalMode.Disabled
         );
 
         // Position Z
         position_values.AddChild(
             m_panel.CreateLabel("Z:", Colors.BLUE),
-            internalMode: Node.InternalMode.Disabled
+            @internal: Node.InternalMode.Disabled
         );
 
         m_pos_z_textbox = CreateCoordTextbox("0",
@@ -233,21 +233,21 @@ public partial class ImportObjectPopup : Popup
 
         position_values.AddChild(
             m_pos_z_textbox,
-            internalMode: Node.InternalMode.Disabled
+            @internal: Node.InternalMode.Disabled
         );
         transform.AddChild(position_values);
 
         // Rotation
         transform.AddChild(
             m_panel.CreateLabel("Rotation:", FONT_COLOR),
-            internalMode: Node.InternalMode.Disabled
+            @internal: Node.InternalMode.Disabled
         );
 
         HBoxContainer rotation_values = new();
         // Rotation X
         rotation_values.AddChild(
             m_panel.CreateLabel("X:", Colors.RED),
-            internalMode: Node.InternalMode.Disabled
+            @internal: Node.InternalMode.Disabled
         );
 
         m_rot_x_textbox = CreateCoordTextbox("0",
@@ -263,13 +263,13 @@ public partial class ImportObjectPopup : Popup
 
         rotation_values.AddChild(
             m_rot_x_textbox,
-            internalMode: Node.InternalMode.Disabled
+            @internal: Node.InternalMode.Disabled
         );
 
         // Rotation Y
         rotation_values.AddChild(
             m_panel.CreateLabel("Y:", Colors.GREEN),
-            internalMode: Node.InternalMode.Disabled
+            @internal: Node.InternalMode.Disabled
         );
 
         m_rot_y_textbox = CreateCoordTextbox("0",
@@ -285,13 +285,13 @@ public partial class ImportObjectPopup : Popup
 
         rotation_values.AddChild(
             m_rot_y_textbox,
-            internalMode: Node.InternalMode.Disabled
+            @internal: Node.InternalMode.Disabled
         );
 
         // Rotation Z
         rotation_values.AddChild(
             m_panel.CreateLabel("Z:", Colors.BLUE),
-            internalMode: Node.InternalMode.Disabled
+            @internal: Node.InternalMode.Disabled
         );
 
         m_rot_z_textbox = CreateCoordTextbox("0",
@@ -307,7 +307,7 @@ public partial class ImportObjectPopup : Popup
 
         rotation_values.AddChild(
             m_rot_z_textbox,
-            internalMode: Node.InternalMode.Disabled
+            @internal: Node.InternalMode.Disabled
         );
         transform.AddChild(rotation_values);
 
@@ -315,27 +315,27 @@ public partial class ImportObjectPopup : Popup
         HBoxContainer scale_header = new();
         scale_header.AddChild(
             m_panel.CreateLabel("Scale:", FONT_COLOR),
-            internalMode: Node.InternalMode.Disabled
+            @internal: Node.InternalMode.Disabled
         );
 
         scale_header.AddChild(
             m_panel.CreateIndentationContainer(ASPECT_INDENTATION),
-            internalMode: Node.InternalMode.Disabled
+            @internal: Node.InternalMode.Disabled
         );
 
-        m_lock_aspect_checkbox = m_panel.CreateCheckBox(true, toggledAction: (toggled) =>
+        m_lock_aspect_checkbox = m_panel.CreateCheckBox(true, toggle_action: (toggled) =>
         {
             // The flag is stored on the preview object, which the scale handlers act on.
             m_objects.m_object_dict[VISUALIZATION_OBJECT_NAME].m_object_properties.m_aspect_ratio_locked = toggled;
         });
         scale_header.AddChild(
             m_panel.CreateLabel("Lock Aspect Ratio", FONT_COLOR),
-            internalMode: Node.InternalMode.Disabled
+            @internal: Node.InternalMode.Disabled
         );
 
         scale_header.AddChild(
             m_lock_aspect_checkbox,
-            internalMode: Node.InternalMode.Disabled
+            @internal: Node.InternalMode.Disabled
         );
         transform.AddChild(scale_header);
 
@@ -343,7 +343,7 @@ public partial class ImportObjectPopup : Popup
         // Scale X
         scale_values.AddChild(
             m_panel.CreateLabel("X:", Colors.RED),
-            internalMode: Node.InternalMode.Disabled
+            @internal: Node.InternalMode.Disabled
         );
 
         m_scale_x_textbox = CreateCoordTextbox("1",
@@ -358,13 +358,13 @@ public partial class ImportObjectPopup : Popup
         });
 
         scale_values.AddChild(m_scale_x_textbox,
-        internalMode: Node.InternalMode.Disabled
+        @internal: Node.InternalMode.Disabled
         );
 
         // Scale Y
         scale_values.AddChild(
             m_panel.CreateLabel("Y:", Colors.GREEN),
-            internalMode: Node.InternalMode.Disabled
+            @internal: Node.InternalMode.Disabled
         );
 
         m_scale_y_textbox = CreateCoordTextbox("1",
@@ -378,13 +378,13 @@ public partial class ImportObjectPopup : Popup
             UpdateScaleTextboxes();
         });
         scale_values.AddChild(m_scale_y_textbox,
-        internalMode: Node.InternalMode.Disabled
+        @internal: Node.InternalMode.Disabled
         );
 
         // Scale Z
         scale_values.AddChild(
             m_panel.CreateLabel("Z:", Colors.BLUE),
-            internalMode: Node.InternalMode.Disabled
+            @internal: Node.InternalMode.Disabled
         );
 
         m_scale_z_textbox = CreateCoordTextbox("1",
@@ -400,7 +400,7 @@ public partial class ImportObjectPopup : Popup
 
         scale_values.AddChild(
             m_scale_z_textbox,
-            internalMode: Node.InternalMode.Disabled
+            @internal: Node.InternalMode.Disabled
         );
         transform.AddChild(scale_values);
 
@@ -422,12 +422,12 @@ public partial class ImportObjectPopup : Popup
 
         visualization_info.AddChild(
             type_name_box,
-            internalMode: Node.InternalMode.Disabled
+            @internal: Node.InternalMode.Disabled
         );
 
         visualization_info.AddChild(
             transform,
-            internalMode: Node.InternalMode.Disabled
+            @internal: Node.InternalMode.Disabled
         );
 
         transform_wrapper.AddChild(visualization_info);
@@ -440,7 +440,7 @@ public partial class ImportObjectPopup : Popup
 
         Button import_button = m_panel.CreateButton("Browse");
         import_button.Pressed += () => {
-            string[] file_types = m_prev_type_selected == (int)Object3D.ObjectType.EXTERNAL_IMAGE ? ConfigLoader.SUPPORTED_IMAGE_TYPES : ConfigLoader.SUPPORTED_MODEL_TYPES;
+            string[] file_types = m_prev_type_selected == (int)Object3D.ObjectType.Image ? ConfigLoader.SUPPORTED_IMAGE_TYPES : ConfigLoader.SUPPORTED_MODEL_TYPES;
             FileDialog import_file_dialog = m_navbar.CreateFileDialog(FileDialog.FileModeEnum.OpenFile, file_types);
 
             import_file_dialog.FileSelected += (path) => {
@@ -454,7 +454,7 @@ public partial class ImportObjectPopup : Popup
                 }
 
                 // The vertex count is checked only for models. Images go straight to import.
-                if(m_prev_type_selected == (int)Object3D.ObjectType.EXTERNAL_MODEL && m_config_loader.IsLargeVertexCount(path)){
+                if(m_prev_type_selected == (int)Object3D.ObjectType.Custom && m_config_loader.IsLargeVertexCount(path)){
                     m_panel.CreateAcceptDialog("Warning", new Vector2I(200, 100), $"Model Vertex Count Exceeds {65536:n0},\nLoad Times May Increase", "Continue", () => {
                         ImportAsset(path);
                     });
@@ -469,14 +469,14 @@ public partial class ImportObjectPopup : Popup
 
         m_import_box.AddChild(
             import_button,
-            internalMode: Node.InternalMode.Disabled
+            @internal: Node.InternalMode.Disabled
         );
 
         m_file_path_label = m_panel.CreateLabel(NO_FILE_MESSAGE, FONT_COLOR);
 
         m_import_box.AddChild(
             m_file_path_label,
-            internalMode: Node.InternalMode.Disabled
+            @internal: Node.InternalMode.Disabled
         );
 
         // Submit Button
@@ -497,7 +497,7 @@ public partial class ImportObjectPopup : Popup
 
         submit_box.AddChild(
             m_submit_button,
-            internalMode: Node.InternalMode.Disabled
+            @internal: Node.InternalMode.Disabled
         );
 
 
@@ -517,17 +517,17 @@ public partial class ImportObjectPopup : Popup
 
         lock_object_box.AddChild(
             m_panel.CreateLabel("Lock Object", FONT_COLOR),
-            internalMode: Node.InternalMode.Disabled
+            @internal: Node.InternalMode.Disabled
         );
 
         lock_object_box.AddChild(
             m_lock_object_checkbox,
-            internalMode: Node.InternalMode.Disabled
+            @internal: Node.InternalMode.Disabled
         );
 
         submit_box.AddChild(
             lock_object_box,
-            internalMode: Node.InternalMode.Disabled
+            @internal: Node.InternalMode.Disabled
         );
 
         // Asset Dropdown
@@ -553,7 +553,7 @@ public partial class ImportObjectPopup : Popup
             m_file_path = m_asset_dropdown.GetItemText((int)idx);
             m_submit_button.Disabled = false;
 
-            if(m_prev_type_selected == (int)Object3D.ObjectType.EXTERNAL_IMAGE) {
+            if(m_prev_type_selected == (int)Object3D.ObjectType.Image) {
                 (Material? image_file_texture, float image_aspect_ratio, string _) = m_objects.CreateTextureFromImage(m_file_path);
                 if(image_file_texture == null) {
                     m_submit_button.Disabled = true;
@@ -567,11 +567,11 @@ public partial class ImportObjectPopup : Popup
                     vis.Scale = new Vector3(image_aspect_ratio, 1, 1);
                     UpdateScaleTextboxes();
                 }
-                vis.SetColor(new Color(m_background_style.BgColor, VISUALIZATION_TRANSPARENCY), track: true, image_file_texture);
+                vis.SetColor(new Color(m_background_style.BgColor, VISUALIZATION_TRANSPARENCY), true, image_file_texture);
                 return;
             }
 
-            if(m_prev_type_selected == (int)Object3D.ObjectType.EXTERNAL_MODEL) {
+            if(m_prev_type_selected == (int)Object3D.ObjectType.Custom) {
                 Mesh? asset_file_mesh = null;
                 bool success = false;
                 (asset_file_mesh, success, string _) = m_config_loader.LoadAsset(m_file_path, (path) => m_config_loader.LoadGltfMesh(path));
@@ -588,22 +588,22 @@ public partial class ImportObjectPopup : Popup
 
         visualization_import_submit.AddChild(
             m_asset_dropdown,
-            internalMode: Node.InternalMode.Disabled
+            @internal: Node.InternalMode.Disabled
         );
 
         visualization_import_submit.AddChild(
             m_import_box,
-            internalMode: Node.InternalMode.Disabled
+            @internal: Node.InternalMode.Disabled
         );
 
         visualization_import_submit.AddChild(
             submit_box,
-            internalMode: Node.InternalMode.Disabled
+            @internal: Node.InternalMode.Disabled
         );
 
         m_panel.AddChild(
             visualization_import_submit,
-            internalMode: Node.InternalMode.Disabled
+            @internal: Node.InternalMode.Disabled
         );
 
         // Spawn initial visualization object
@@ -785,9 +785,9 @@ public partial class ImportObjectPopup : Popup
         m_file_path_label.Text = NO_FILE_MESSAGE;
         m_submit_button.Disabled = true;
 
-        if(m_prev_type_selected == (int)Object3D.ObjectType.EXTERNAL_IMAGE) {
+        if(m_prev_type_selected == (int)Object3D.ObjectType.Image) {
             ResetVisualizationTexture();
-        } else if(m_prev_type_selected == (int)Object3D.ObjectType.EXTERNAL_MODEL) {
+        } else if(m_prev_type_selected == (int)Object3D.ObjectType.Custom) {
             ResetVisualizationMesh();
         }
     }
@@ -813,7 +813,7 @@ public partial class ImportObjectPopup : Popup
         // The label shows the picked file name even if loading then fails.
         m_file_path_label.Text = Path.GetFileName(path);
 
-        if(m_prev_type_selected == (int)Object3D.ObjectType.EXTERNAL_IMAGE) {
+        if(m_prev_type_selected == (int)Object3D.ObjectType.Image) {
             (Material? image_file_texture, float image_time_stamp, string destination_string) = m_objects.CreateTextureFromImage(path);
             if(image_file_texture == null) {
                 m_submit_button.Disabled = true;
@@ -830,7 +830,7 @@ public partial class ImportObjectPopup : Popup
                 vis_image.Scale = new Vector3(image_time_stamp, 1, 1);
                 UpdateScaleTextboxes();
             }
-            vis_image.SetColor(new Color(m_background_style.BgColor, VISUALIZATION_TRANSPARENCY), track: true, image_file_texture);
+            vis_image.SetColor(new Color(m_background_style.BgColor, VISUALIZATION_TRANSPARENCY), true, image_file_texture);
             return;
         }
 

@@ -256,7 +256,7 @@ public partial class MeasurementManager : Node3D
             if (mouse_button.ButtonIndex == MouseButton.Left)
             {
                 // deselect an object if clicked off
-                var hit = m_camera.RaycastFromCamera(GetViewport().GetMousePosition());
+                var hit = m_camera.RaycastFromCamera(GetViewport().GetMousePosition(), true, false);
 
                 // A left click hitting nothing drops the highlight and selection.
                 if (hit.Count == 0)

@@ -184,6 +184,14 @@ public partial class NetworkManager : Node
     m_subscriptions_mutex.Unlock();
   }
 
+  /// <summary>
+  /// Wraps the handler in a Callback node; see the Subscribe above.
+  /// </summary>
+  public void Subscribe(ushort key, Func<ushort, ushort, bool> sizeCheck, Action<uint, uint, CdpDataItem> function)
+  {
+    Subscribe(key, sizeCheck, new Callback(function));
+  }
+
   public override void _Notification(int what)
   {
     if (what == Node.NotificationWMCloseRequest)

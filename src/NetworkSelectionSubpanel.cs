@@ -19,7 +19,7 @@ public partial class NetworkSelectionSubpanel : Panel
     public NetworkInformation m_network_info = new NetworkInformation();
 
     // Color of font
-    Color FONT_COLOR = Colors.Black;
+    Color FONT_COLOR = Godot.Colors.Black;
 
     // Network selection toggle
     private bool m_is_selected = false;

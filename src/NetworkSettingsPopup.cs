@@ -92,7 +92,7 @@ public partial class NetworkSettingsPopup : Popup
 		{
 			var new_network = new NetworkInformation(panel.m_ip_entry.Text, UInt16.Parse(panel.m_port_entry.Text), panel.m_interface_entry.Text);
 			m_network_manager.AddNetwork(panel.m_ip_entry.Text, UInt16.Parse(panel.m_port_entry.Text), panel.m_interface_entry.Text
-			, add_to_config : true);
+			, saveable : true);
 		}
 		m_settings_changed = false;
 	}

@@ -78,7 +78,7 @@ public partial class ObjectListPopup : Popup
 			// Focus is dropped before deletion so the view does not keep the object being removed
 			// as its target.
 			m_main.SelectFocus(null, false);
-			m_objects.DeleteObject(m_name_label.Text, update_tree: true);
+			m_objects.DeleteObject(m_name_label.Text, true);
 			// Emptying the label hides the button panel on the next frame and leaves no name for
 			// the properties or delete buttons to act on.
 			m_name_label.Text = "";
@@ -182,7 +182,7 @@ public partial class ObjectListPopup : Popup
 		
 		foreach (string key in l_sorted_keys)
 		{
-			m_object_list.AddItem(key, autoTranslate: true);
+			m_object_list.AddItem(key);
 		}
 	}
 	

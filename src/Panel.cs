@@ -38,7 +38,7 @@ public partial class Panel : VBoxContainer {
 		return new_label;
 	}
 
-	public HBoxContainer CreateHBox(Vector2 size, int seperation) {
+	public HBoxContainer CreateHBox(Vector2 size, int seperation = 15) {
 		HBoxContainer new_row = new HBoxContainer();
 		new_row.SetSize(size);
 		new_row.AddThemeConstantOverride("separation", seperation);

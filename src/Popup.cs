@@ -98,7 +98,7 @@ public abstract partial class Popup : Control
         var close_button = new Button()
         {
             Text = "X",
-            MouseDefaultCursorShape = CursorShape.Pointing,
+            MouseDefaultCursorShape = CursorShape.PointingHand,
         };
         close_button.ButtonMask = MouseButtonMask.Left;
         close_button.SetSize(new Vector2(25, 25));

@@ -12,7 +12,7 @@ public partial class UserSettingsPopup : Popup
 	private LineEdit m_message_window_font_size_entry;
 	private LineEdit m_max_framerate_textbox;
 
-	Color FONT_COLOR = Colors.Black;
+	Color FONT_COLOR = Godot.Colors.Black;
 	Vector2 SLIDER_MIN_SIZE = new Vector2(150, 10);
 
 	private readonly int[] MESSAGE_WINDOW_FONT_SIZE_RANGE = { 1, 100 };
@@ -240,12 +240,12 @@ public partial class UserSettingsPopup : Popup
 		int max, double steps, ref LineEdit member_to_set, Regex validation_sequence)
 	{
 		var slider_vbox = new VBoxContainer();
-		slider_vbox.AddChild(m_panel.CreateLabel(slider_text, Colors.Black, HorizontalAlignment.Left));
+		slider_vbox.AddChild(m_panel.CreateLabel(slider_text, Godot.Colors.Black, HorizontalAlignment.Left));
 
 		var slider_and_text_container = new HBoxContainer();
 		slider_vbox.AddChild(slider_and_text_container);
 
-		var slider = m_panel.CreateSlider(min, max, steps, custom_minimum_size: SLIDER_MIN_SIZE);
+		var slider = m_panel.CreateSlider(min, max, steps, min_size: SLIDER_MIN_SIZE);
 		// Double.Parse throws on text it cannot read as a number, so each default_value passed
 		// here must be numeric in the current culture or the popup fails during construction.
 		slider.Value = Double.Parse(default_value);

@@ -7,12 +7,12 @@ public partial class Walls : Node3D
 
     public override void _Ready()
     {
-        // Each SIDE value used as an index must be 0 to 5, or this assignment throws.
-        m_walls[(int)SIDE.WEST] = (Wall)GetNode("West");
-        m_walls[(int)SIDE.EAST] = (Wall)GetNode("East");
-        m_walls[(int)SIDE.SOUTH] = (Wall)GetNode("South");
-        m_walls[(int)SIDE.NORTH] = (Wall)GetNode("North");
-        m_walls[(int)SIDE.BOTTOM] = (Wall)GetNode("Bottom");
-        m_walls[(int)SIDE.TOP] = (Wall)GetNode("Top");
+        // Each BoundaryGrid.WALLS value used as an index must be 0 to 5, or this assignment throws.
+        m_walls[(int)BoundaryGrid.WALLS.WEST] = (Wall)GetNode("West");
+        m_walls[(int)BoundaryGrid.WALLS.EAST] = (Wall)GetNode("East");
+        m_walls[(int)BoundaryGrid.WALLS.SOUTH] = (Wall)GetNode("South");
+        m_walls[(int)BoundaryGrid.WALLS.NORTH] = (Wall)GetNode("North");
+        m_walls[(int)BoundaryGrid.WALLS.BOTTOM] = (Wall)GetNode("Bottom");
+        m_walls[(int)BoundaryGrid.WALLS.TOP] = (Wall)GetNode("Top");
     }
 }

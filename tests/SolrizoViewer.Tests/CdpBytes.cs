@@ -1,0 +1,60 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+
+// Builds CDP datagrams and item payloads byte by byte, little-endian as on the wire.
+static class CdpBytes
+{
+    public const uint MARK = 0x3230434C;
+
+    // A CDP0002 datagram: mark, sequence, version string (7 bytes and a pad), serial, then each
+    // item as type, data length, data.
+    public static byte[] Packet(uint serial, uint sequence, params (ushort type, byte[] data)[] items)
+    {
+        var bytes = new List<byte>();
+        bytes.AddRange(BitConverter.GetBytes(MARK));
+        bytes.AddRange(BitConverter.GetBytes(sequence));
+        bytes.AddRange(Encoding.ASCII.GetBytes("CDP0002\0"));
+        bytes.AddRange(BitConverter.GetBytes(serial));
+        foreach (var (type, data) in items)
+        {
+            bytes.AddRange(BitConverter.GetBytes(type));
+            bytes.AddRange(BitConverter.GetBytes((ushort)data.Length));
+            bytes.AddRange(data);
+        }
+        return bytes.ToArray();
+    }
+
+    // The one item of a datagram, as the program hands it to a subscriber.
+    public static CdpDataItem Item(ushort type, byte[] data)
+    {
+        return new CdpPacket(Packet(1, 1, (type, data))).GetDataItems().Single();
+    }
+
+    // Concatenates the little-endian bytes of each value.
+    public static byte[] Join(params object[] values)
+    {
+        var bytes = new List<byte>();
+        foreach (var value in values)
+        {
+            bytes.AddRange(value switch
+            {
+                byte b => new[] { b },
+                sbyte sb => new[] { (byte)sb },
+                short s => BitConverter.GetBytes(s),
+                ushort us => BitConverter.GetBytes(us),
+                int i => BitConverter.GetBytes(i),
+                uint ui => BitConverter.GetBytes(ui),
+                long l => BitConverter.GetBytes(l),
+                ulong ul => BitConverter.GetBytes(ul),
+                float f => BitConverter.GetBytes(f),
+                double d => BitConverter.GetBytes(d),
+                string str => Encoding.ASCII.GetBytes(str),
+                byte[] raw => raw,
+                _ => throw new ArgumentException(value.GetType().Name),
+            });
+        }
+        return bytes.ToArray();
+    }
+}

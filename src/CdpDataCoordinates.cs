@@ -78,11 +78,10 @@ public class CdpDataCoordinates
     /// <returns>The array of bytes.</returns>
     public byte[] ConvertToByteArray()
     {
-        // The values are truncated to int without being rescaled, so the metre values written here
-        // are not the millimetre units read in, and fractions are lost.
-        byte[] colorBytesX = BitConverter.GetBytes((int)this.mX);
-        byte[] colorBytesY = BitConverter.GetBytes((int)this.mY);
-        byte[] colorBytesZ = BitConverter.GetBytes((int)this.mZ);
+        // The metre values are written back as the int32 millimetres they were read from.
+        byte[] colorBytesX = BitConverter.GetBytes((int)Math.Round(this.mX / CDP_COORDINATE_TO_SCREEN_SCALAR_CONVERSION));
+        byte[] colorBytesY = BitConverter.GetBytes((int)Math.Round(this.mY / CDP_COORDINATE_TO_SCREEN_SCALAR_CONVERSION));
+        byte[] colorBytesZ = BitConverter.GetBytes((int)Math.Round(this.mZ / CDP_COORDINATE_TO_SCREEN_SCALAR_CONVERSION));
 
         return Enumerable.Concat(Enumerable.Concat(colorBytesX, colorBytesY), colorBytesZ).ToArray();
     }

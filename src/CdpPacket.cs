@@ -30,6 +30,9 @@ public class CdpPacket
         // The CDP packet header must contain the mark, the version string, the
         // packet sequence field, the Device ID, and each packet must contain at
         // least one data item
+        // The items are cleared first so that a refused buffer leaves none
+        // behind from the previous one
+        mDataItems.Clear();
         uint mark = BitConverter.ToUInt32(packetBuffer, 0);
         var version = Encoding.UTF8.GetString(packetBuffer, 8, 7);
         // If the header doesn't contain the mark then it is not a CDP packet
@@ -46,7 +49,6 @@ public class CdpPacket
         mSerialNumber = BitConverter.ToUInt32(packetBuffer, 16);
         mSequence = BitConverter.ToUInt32(packetBuffer, 4);
 
-        mDataItems.Clear();
         // Extract all the data items from the packet if present. dataIndex
         // keeps track of where in the packet the next data item starts.
         var dataIndex = HEADER_SIZE;

@@ -64,7 +64,7 @@ public class CdpStreamInformation
 		index += 2;
 		mTtl = (byte) itemData[index];
 		index++;
-		mName = Encoding.Default.GetString(itemData, index, itemData.Length - index);
+		mName = Encoding.Default.GetString(itemData, index, itemData.Length - index).TrimEnd('\0');
 	}
 
 	/// <summary>

@@ -68,7 +68,7 @@ public partial class ColorLegendPopup : Popup
         HBoxContainer hbox_container = new HBoxContainer() { Size = INNER_COLOR_CONTAINER_ENTRY_SIZE };
         hbox_container.AddThemeConstantOverride("separation", COLOR_AND_LABEL_SEPARATION);
 
-        Panel color_display_wrapper = new Panel();
+        Godot.Panel color_display_wrapper = new Godot.Panel();
         color_display_wrapper.CustomMinimumSize = COLOR_DISPLAY_SIZE;
         StyleBoxFlat flat_style_box = new StyleBoxFlat();
         flat_style_box.BgColor = preview_color;

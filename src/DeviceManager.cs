@@ -1021,9 +1021,9 @@ public partial class DeviceManager : Node3D
             m_unconfigured_device_mutex.Unlock();
         }
 
-        // Only roles 2 and 3 are drawn as anchors. Other roles update the unconfigured set above
-        // and are otherwise ignored here.
-        if (ANCHOR_ROLES.Contains((int)inf.mRole))
+        // Only anchors and seeders are drawn as anchors (every device before V5, roles 2 and 3
+        // from V5). Other roles update the unconfigured set above and are otherwise ignored here.
+        if (inf.IsAnchorInfrastructure())
         {
             // Easiest to work with type of anchors is if they exist in the "world" view space as he user sees them
             Vector3 newPosition = inf.mCoordinates.ConvertToVector3();

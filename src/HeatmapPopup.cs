@@ -159,7 +159,7 @@ public partial class HeatmapPopup : Popup
             row.AddThemeConstantOverride("separation", 15);
 
             // color swatch
-            Panel color_swatch = new Panel();
+            Godot.Panel color_swatch = new Godot.Panel();
             color_swatch.CustomMinimumSize = new Vector2(80, 20);
             StyleBoxFlat swatch_style_box = new StyleBoxFlat();
             // The colour is sampled at the lower edge of each band, e.g. 0.8 for "80-89%"; the top
@@ -183,7 +183,7 @@ public partial class HeatmapPopup : Popup
         inactive_row.Size = new Vector2(300, 300);
         inactive_row.AddThemeConstantOverride("separation", 15);
 
-        Panel inactive_swatch = new Panel();
+        Godot.Panel inactive_swatch = new Godot.Panel();
         inactive_swatch.CustomMinimumSize = new Vector2(80, 20);
         StyleBoxFlat inactive_style_box = new StyleBoxFlat();
         inactive_style_box.BgColor = Colors.INACTIVE;
@@ -203,7 +203,7 @@ public partial class HeatmapPopup : Popup
         bad_row.Size = new Vector2(300, 300);
         bad_row.AddThemeConstantOverride("separation", 15);
 
-        Panel bad_swatch = new Panel();
+        Godot.Panel bad_swatch = new Godot.Panel();
         bad_swatch.CustomMinimumSize = new Vector2(80, 20);
         StyleBoxFlat bad_style_box = new StyleBoxFlat();
         bad_style_box.BgColor = Colors.BAD;

@@ -119,7 +119,7 @@ public partial class ImportObjectPopup : Popup
             @internal: Node.InternalMode.Disabled
         );
 
-        Panel background = new Panel();
+        Godot.Panel background = new Godot.Panel();
         background.CustomMinimumSize = new Vector2(100, 35);
 
         m_background_style = new StyleBoxFlat

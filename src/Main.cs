@@ -173,6 +173,11 @@ public partial class Main : Node3D
 		// Sampled once per frame before input is handled, so the mouse release that ends a gizmo
 		// drag still sees editing as true and does not deselect.
 		m_prev_gizmo_editing = m_gizmo.Editing;
+		// An object moved by the gizmo is marked so its properties popup refreshes its textboxes.
+		if (m_gizmo.Editing && m_focused is Object3D focused_object)
+		{
+			focused_object.m_modified = true;
+		}
     }
 
 	/// <summary>

@@ -91,7 +91,7 @@ public partial class ObjectPropertiesPopup : Popup, IObjectLinked
 
         // OBJECT COLOR PICKER
         contents.AddChild(m_panel.CreateLabel("Color:", FONT_COLOR));
-        Panel object_color_panel = new();
+        Godot.Panel object_color_panel = new();
         object_color_panel.CustomMinimumSize = new Vector2(100, 35);
 
         // Set Background Style Box (color changes by getting set in _Process())

@@ -26,10 +26,13 @@ static class CdpBytes
         return bytes.ToArray();
     }
 
-    // The one item of a datagram, as the program hands it to a subscriber.
-    public static CdpDataItem Item(ushort type, byte[] data)
+    // The one item of a datagram, read by CdpPacket and passed through the size check the
+    // program registers for its type, as NetworkManager.AlertSubscribers does before any handler.
+    public static CdpDataItem Item(ushort type, byte[] data, Func<ushort, ushort, bool> sizeCheck)
     {
-        return new CdpPacket(Packet(1, 1, (type, data))).GetDataItems().Single();
+        CdpDataItem item = new CdpPacket(Packet(1, 1, (type, data))).GetDataItems().Single();
+        Xunit.Assert.True(sizeCheck(item.GetDataLength(), item.GetItemType()), "size check refused the item");
+        return item;
     }
 
     // Concatenates the little-endian bytes of each value.

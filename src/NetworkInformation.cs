@@ -126,20 +126,7 @@ public class NetworkInformation
     /// </summary>
     public static bool InterfaceIsAvailable(uint iface, uint netmask)
     {
-        if (iface == INTERFACE__ANY_IPV4)
-        {
-            return true;
-        }
-        IPAddress address = new IPAddress(iface);
-        IPAddress subnet_mask = new IPAddress(netmask);
-        foreach (string available in GetAvailableInterfaces())
-        {
-            if (IPAddress.Parse(available).IsInSameSubnet(address, subnet_mask))
-            {
-                return true;
-            }
-        }
-        return false;
+        return iface == INTERFACE__ANY_IPV4 || FindInterfaceInSubnet(iface, netmask) != null;
     }
 
     /// <summary>
@@ -153,8 +140,15 @@ public class NetworkInformation
         {
             return iface;
         }
-        IPAddress address = new IPAddress(GetNetworkOrderAddress(host_order_iface));
-        IPAddress subnet_mask = new IPAddress(GetNetworkOrderAddress(ConvertStringToIPv4(netmask)));
+        uint host_order_netmask = ConvertStringToIPv4(netmask);
+        return FindInterfaceInSubnet(GetNetworkOrderAddress(host_order_iface), GetNetworkOrderAddress(host_order_netmask)) ?? iface;
+    }
+
+    // The first address of this machine in the subnet of iface and netmask (network order), or null.
+    private static string FindInterfaceInSubnet(uint iface, uint netmask)
+    {
+        IPAddress address = new IPAddress(iface);
+        IPAddress subnet_mask = new IPAddress(netmask);
         foreach (string available in GetAvailableInterfaces())
         {
             if (IPAddress.Parse(available).IsInSameSubnet(address, subnet_mask))
@@ -162,6 +156,6 @@ public class NetworkInformation
                 return available;
             }
         }
-        return iface;
+        return null;
     }
 }

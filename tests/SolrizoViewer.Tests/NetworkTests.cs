@@ -48,10 +48,16 @@ public class NetworkTests
     }
 
     [Fact]
-    public void AnyInterfaceIsAlwaysAvailable()
+    public void InterfacesAreMatchedToThoseOfThisMachine()
     {
         Assert.Equal(0xC0A80102u, NetworkInformation.ConvertStringToIPv4("192.168.1.2"));
         Assert.True(NetworkInformation.InterfaceIsAvailable(NetworkInformation.ConvertStringToIPv4("0.0.0.0")));
         Assert.True(NetworkInformation.InterfaceIsAvailable(NetworkInformation.INTERFACE__ANY_IPV4, 0xFFFFFFFF));
+        // An announced interface in the loopback subnet is this machine's loopback address.
+        var announced = new NetworkInformation("239.255.76.67", 7667, "127.0.0.2");
+        uint netmask = NetworkInformation.GetNetworkOrderAddress(NetworkInformation.ConvertStringToIPv4("255.0.0.0"));
+        Assert.True(NetworkInformation.InterfaceIsAvailable(announced.Interface, netmask));
+        Assert.Equal("127.0.0.1", NetworkInformation.GetEquivalentInterface("127.0.0.2", "255.0.0.0"));
+        Assert.Equal("127.0.0.2", NetworkInformation.GetEquivalentInterface("127.0.0.2", "255.255.255.255"));
     }
 }

@@ -44,15 +44,10 @@ static class CdpBytes
             bytes.AddRange(value switch
             {
                 byte b => new[] { b },
-                sbyte sb => new[] { (byte)sb },
-                short s => BitConverter.GetBytes(s),
                 ushort us => BitConverter.GetBytes(us),
                 int i => BitConverter.GetBytes(i),
                 uint ui => BitConverter.GetBytes(ui),
-                long l => BitConverter.GetBytes(l),
                 ulong ul => BitConverter.GetBytes(ul),
-                float f => BitConverter.GetBytes(f),
-                double d => BitConverter.GetBytes(d),
                 string str => Encoding.ASCII.GetBytes(str),
                 byte[] raw => raw,
                 _ => throw new ArgumentException(value.GetType().Name),

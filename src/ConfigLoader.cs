@@ -446,7 +446,7 @@ public partial class ConfigLoader : Node
             {
                 // A file that fails to load is removed from the asset folder so later listings do
                 // not offer it.
-                DeleteAsset(running_path);
+                DeleteAsset(asset_name);
                 m_message_window.Print("Failed to Import, Invalid Asset", Colors.EMERGENCY_MESSAGE_COLOR);
             }
             else
@@ -669,7 +669,7 @@ public partial class ConfigLoader : Node
         string runningPath = pathNoExtension;
         int i = 1;
 
-        while (File.Exists(ToRunningPath(runningPath + fileExtension)) && FileEquals(ToRunningPath(filename), ToRunningPath(runningPath + fileExtension)))
+        while (File.Exists(ToRunningPath(runningPath + fileExtension)))
         {
             runningPath = pathNoExtension + $"({i})";
             i++;

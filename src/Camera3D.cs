@@ -341,6 +341,18 @@ public partial class Camera3D : Godot.Camera3D
         int horizontal_inverted = m_invert_horizontal_rotation ? -1 : 1;
         int vertical_inverted = m_invert_vertical_rotation ? -1 : 1;
 
+        if (m_using_global_h_rotation) {
+            // The global axis is only re-snapped once the camera's up vector drifts 60 degrees or
+            // more from it. This keeps horizontal orbiting from flipping axes on every small tilt.
+            if (Basis.Y.AngleTo(m_horizontal_rotation_axis) >= AXIS_CHANGE_THRESHOLD) {
+                m_horizontal_rotation_axis = CalculateGlobalRotationAxis();
+            }
+        } else {
+            // In local mode the horizontal axis follows the camera's own up vector, recomputed
+            // each frame it is used.
+            m_horizontal_rotation_axis = Transform.Basis.Y;
+        }
+
         if (m_mouse_click_held)
         {
             m_mouse_pos = GetViewport().GetMousePosition();
@@ -354,18 +366,6 @@ public partial class Camera3D : Godot.Camera3D
 
             return;
         }
-        if (m_using_global_h_rotation) {
-            // The global axis is only re-snapped once the camera's up vector drifts 60 degrees or
-            // more from it. This keeps horizontal orbiting from flipping axes on every small tilt.
-            if (Basis.Y.AngleTo(m_horizontal_rotation_axis) >= AXIS_CHANGE_THRESHOLD) {
-                m_horizontal_rotation_axis = CalculateGlobalRotationAxis();
-            }
-        } else {
-            // In local mode the horizontal axis follows the camera's own up vector, recomputed
-            // each frame it is used.
-            m_horizontal_rotation_axis = Transform.Basis.Y;
-        }
-
         if (Input.IsActionPressed("Up"))
         {
             RotateAround(m_rotation_point.GlobalPosition, Transform.Basis.X, ROTATION_SPEED * (float)Math.PI * (float)delta * vertical_inverted);

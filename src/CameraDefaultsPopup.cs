@@ -64,7 +64,10 @@ public partial class CameraDefaultsPopup : Popup
 
             CheckBox perspective_check_box = m_panel.CreateCheckBox(m_camera.m_camera_settings[i].m_perspective, (is_toggled) => 
             {
-                m_camera.m_camera_settings[index_copy].m_perspective = is_toggled;
+                m_camera.m_camera_settings[index_copy] = new Camera3D.CameraSettings(
+                    m_camera.m_camera_settings[index_copy].m_position,
+                    m_camera.m_camera_settings[index_copy].m_rotation,
+                    is_toggled);
 
                 if (CheckIsSettingSameAsDefault(index_copy))
                 {

@@ -175,13 +175,12 @@ public class DeviceSettingsContractResolver : DefaultContractResolver
             // pass in the object so you can retrieve member value
             property.ShouldSerialize = instance =>
             {
-                // The cast throws if the field holds null, and a device with no color set has null
-                // here. Keep m_custom_color set before serializing with this resolver.
+                // A device with no custom color set holds null here, and null is not written.
                 var custom_color_instance = (CustomColor)GetValue(member, instance);
 
                 // even if the anchor isn't using the custom color, a custom CustomColor will be made if the user enables color mode and swithces between tag and anchor color (need to switch this to update active, inactive, etc. colors)
                 // to make sure the ONLY time that a custom color was created is when the user creates a custom random color
-                return !custom_color_instance.Equals(anchor_default_color) && !custom_color_instance.Equals(tag_default_color);
+                return custom_color_instance != null && !custom_color_instance.Equals(anchor_default_color) && !custom_color_instance.Equals(tag_default_color);
             };
         }
         else if (!NESTED_DEVICE_SETTINGS.Contains(member.Name) && !IGNORED_DEVICE_SETTINGS.Contains(member.Name))

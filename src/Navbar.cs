@@ -684,7 +684,7 @@ public partial class Navbar : Control
                 FileDialog select_viewer_config_dialog = CreateFileDialog(FileDialog.FileModeEnum.OpenFile,
                                                                             new string[] { "*.zip" });
 
-                select_viewer_config_dialog.FileSelected += (string path) => { m_config_loader.LoadViewerConfig(path); m_exclusive_popup_open = false; };
+                select_viewer_config_dialog.FileSelected += (string path) => { m_exclusive_popup_open = false; m_config_loader.LoadViewerConfig(path); };
                 select_viewer_config_dialog.Canceled += () => { m_exclusive_popup_open = false; };
                 select_viewer_config_dialog.Show();
                 break;

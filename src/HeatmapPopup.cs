@@ -226,6 +226,7 @@ public partial class HeatmapPopup : Popup
 
     public override void _Process(double delta)
     {
+        base._Process(delta);
         RefreshDeviceList();
     }
 

@@ -162,6 +162,10 @@ public partial class MeasurementManager : Node3D
     // clears all of the measurements in the scene
     public void ClearMeasurements()
     {
+        if (m_start_object != null)
+        {
+            m_start_object.Disconnect(Node3D.SignalName.TreeExiting, m_object_freed_callable);
+        }
         m_start_object = null;
         m_is_measuring = false;
         m_tool_instance = null;

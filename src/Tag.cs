@@ -296,8 +296,8 @@ public partial class Tag : Device
         // color.
         base.RestartTimer();
 
-        // If tag resumed, also set color to what it was before inactive if its current color indicates inactive
-        if (m_current_color == Colors.INACTIVE)
+        // If tag resumed, also set color to what it was before inactive if its default color indicates inactive
+        if (m_default_color == Colors.INACTIVE)
         {
             SetColor(Colors.TAG_ACTIVE, 0); 
         }

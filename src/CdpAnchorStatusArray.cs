@@ -54,6 +54,8 @@ public class CdpAnchorStatusArray
     public void ReplaceWithBufferContents(byte[] itemData)
     {
         var index = 0;
+        // The records of a previous message are dropped, not kept ahead of the new ones.
+        mArray.Clear();
 
         mTagSerialNumber = BitConverter.ToUInt32(itemData, index);
         index += 4;

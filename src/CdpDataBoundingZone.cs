@@ -82,7 +82,8 @@ public class CdpDataBoundingZone
             mShapeType = BitConverter.ToInt16(itemData, 0);
 
             // Parse a Bounding Zone box message.  Box message identified by shape.
-            if (mShapeType == SHAPE__BOX)
+            // A box needs more data than the V1 minimum, which only fits a cylinder.
+            if (mShapeType == SHAPE__BOX && itemData.Length >= V1_SHAPE_START_INDEX + SIZE__BOX)
             {
                 BoxInfo(itemData, V1_SHAPE_START_INDEX);
             }
@@ -95,8 +96,8 @@ public class CdpDataBoundingZone
             {
                 // Set all public properties to 0.
                 mShapeType = CdpDataBoundingZone.SHAPE__INVALID;
-                // An unknown V1 shape yields SHAPE__INVALID with zero scale and position instead
-                // of throwing.
+                // An unknown V1 shape, or a box too short for its bounds, yields SHAPE__INVALID
+                // with zero scale and position instead of throwing.
                 mScaleVector = new Vector3(0f, 0f, 0f);
                 mPositionVector = new Vector3(0f, 0f, 0f);
             }

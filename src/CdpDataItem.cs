@@ -31,10 +31,11 @@ public abstract class CdpDataItem
         return mData;
     }
 
-    // Get the length of the data this data item holds
+    // Get the length of the data this data item holds; an item whose data
+    // was not read holds none
     public ushort GetDataLength()
     {
-        return (ushort)mData.Length;
+        return (ushort)(mData == null ? 0 : mData.Length);
     }
 
     //

@@ -185,8 +185,8 @@ public class CdpDataPosition
 			return Enumerable.Concat(Enumerable.Concat(Enumerable.Concat(Enumerable.Concat(Enumerable.Concat(gnt, coordinates), quality), anchorsUsed), flags), smoothing).ToArray();
 		}
 
-		// The V1 gnt is written as 8 bytes even though it is read as 4.
-		return Enumerable.Concat(Enumerable.Concat(Enumerable.Concat(Enumerable.Concat(Enumerable.Concat(Enumerable.Concat(coordinates, quality), anchorsUsed), flags), smoothing), sequence), gnt).ToArray();
+		// The V1 gnt is written as 4 bytes, as it is read.
+		return Enumerable.Concat(Enumerable.Concat(Enumerable.Concat(Enumerable.Concat(Enumerable.Concat(Enumerable.Concat(coordinates, quality), anchorsUsed), flags), smoothing), sequence), BitConverter.GetBytes((uint)this.mGnt)).ToArray();
 	}
 
 	/// <summary>

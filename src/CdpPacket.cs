@@ -33,6 +33,9 @@ public class CdpPacket
         // The items are cleared first so that a refused buffer leaves none
         // behind from the previous one
         mDataItems.Clear();
+        // A buffer shorter than the header is not a CDP packet
+        if (packetBuffer.Length < HEADER_SIZE)
+            return;
         uint mark = BitConverter.ToUInt32(packetBuffer, 0);
         var version = Encoding.UTF8.GetString(packetBuffer, 8, 7);
         // If the header doesn't contain the mark then it is not a CDP packet

@@ -44,6 +44,17 @@ public class CdpPacketTests
     }
 
     [Fact]
+    public void AnItemWithoutItsDataHasALengthOfZero()
+    {
+        var empty = new CdpPacket(CdpBytes.Packet(7, 1, (319, new byte[0]))).GetDataItems();
+        byte[] overrun = CdpBytes.Packet(7, 1, (319, new byte[] { 1, 2, 3, 4 }));
+        var cut_short = new CdpPacket(overrun[..^1]).GetDataItems();
+
+        Assert.Equal((ushort)0, Assert.Single(empty).GetDataLength());
+        Assert.Equal((ushort)0, Assert.Single(cut_short).GetDataLength());
+    }
+
+    [Fact]
     public void ReadsVersionOneItemsWhoseLengthIncludesTheirHeader()
     {
         byte[] datagram = CdpBytes.Packet(7, 1);

@@ -15,6 +15,11 @@ public class DeviceItemTests
         Assert.Equal(0x12345678u, position.mSerialNumber);
         AssertNear(new Vector3(-1.2f, 3.0f, 2.5f), position.mCoordinates.ConvertToVector3());
         Assert.False(CdpDataPosition.SizeIsValid((ushort)(data.Length - 1), 309));
+
+        // A V1 position is written back in the layout it was read from.
+        byte[] v1_data = CdpBytes.Join(2500, -1200, 3000, (ushort)80, (byte)4, (byte)0, (ushort)1, (ushort)7, 1234u);
+        var v1 = new CdpDataPosition(CdpBytes.Item(256, v1_data, CdpDataPosition.SizeIsValid).GetData(), 256);
+        Assert.Equal(v1_data, v1.ConvertToByteArray());
     }
 
     [Fact]
@@ -136,6 +141,10 @@ public class DeviceItemTests
         Assert.Equal(0x102u, array.mArray[1].mSerialNumber);
         Assert.Equal((byte)CdpAnchorStatus.ANCHOR_STATUS__TIME_NOT_LOCKED, array.mArray[1].mStatus);
         Assert.Equal((ushort)20, array.mArray[1].mQuality);
+
+        // Refilled with the next message, the array holds only that message's anchors.
+        array.ReplaceWithBufferContents(CdpBytes.Join(0x78u, 124UL, 0x103u, (byte)0, (byte)CdpAnchorStatus.ANCHOR_STATUS__GOOD, (ushort)400));
+        Assert.Equal(0x103u, Assert.Single(array.mArray).mSerialNumber);
     }
 
     [Fact]

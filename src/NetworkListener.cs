@@ -19,6 +19,8 @@ public partial class NetworkListener : Node
     private Thread m_listenerThread;
     private CancellationTokenSource m_cancellation_token;
     private Dictionary<int, Socket> m_clients = new Dictionary<int, Socket>();
+    // The socket Listen opened, closed when Listen ends or fails
+    private Socket m_socket;
 
     private const int MAX_PACKET_BUFFER_SIZE = 65536;
     private const byte MULTICAST_RANGE__MIN_UPPER_BYTE = 224;
@@ -51,6 +53,10 @@ public partial class NetworkListener : Node
             } catch
             {
                 m_message_window.Print($"Failed to Open Receiver on {m_group} : {m_port} Interface - {m_iface}", Colors.ERROR_MESSAGE_COLOR);
+            } finally
+            {
+                // Frees the port and the multicast memberships
+                m_socket?.Close();
             }
         });
         m_listenerThread.Start();
@@ -94,7 +100,7 @@ public partial class NetworkListener : Node
                 ipEndPoint = new IPEndPoint(group, port);
             }
 
-            socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+            socket = m_socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
             // This lets other receivers on the same machine share the port.
             socket.ExclusiveAddressUse = false;
             socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.IpTimeToLive, true);
@@ -147,7 +153,7 @@ public partial class NetworkListener : Node
             socket.Bind(ipEndPoint);
         } else
         {
-            socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+            socket = m_socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
 
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
             {

@@ -154,16 +154,22 @@ public partial class NetworkManager : Node
 
     // The size check registered by the first subscriber of a type is applied for all its
     // subscribers; if it fails nobody is called.
-    if (m_subscriptions.TryGetValue(dataItem.GetItemType(), out var subscriberValue) &&
-      subscriberValue.Item1(dataItem.GetDataLength(), dataItem.GetItemType()))
+    // A subscriber that throws still leaves the mutex unlocked.
+    try
     {
-      foreach (Callback subscriber in subscriberValue.Item2)
+      if (m_subscriptions.TryGetValue(dataItem.GetItemType(), out var subscriberValue) &&
+        subscriberValue.Item1(dataItem.GetDataLength(), dataItem.GetItemType()))
       {
-        subscriber.mFunction(serialNumber, sequence, dataItem);
+        foreach (Callback subscriber in subscriberValue.Item2)
+        {
+          subscriber.mFunction(serialNumber, sequence, dataItem);
+        }
       }
     }
-
-    m_subscriptions_mutex.Unlock();
+    finally
+    {
+      m_subscriptions_mutex.Unlock();
+    }
   }
   /// <summary>
   /// Later subscribers to an existing key keep the first sizeCheck; theirs is ignored.
@@ -213,6 +219,15 @@ public partial class NetworkManager : Node
     if (m_addresses.ContainsValue(networkInfo))
     {
       return m_addresses.FirstOrDefault(x => x.Value.Equals(networkInfo)).Key;
+    }
+
+    // A network added as non-saveable has no stored address, only its listener.
+    foreach (var listener in m_listeners)
+    {
+      if (listener.Value.m_group == ipAddr && listener.Value.m_port == port && listener.Value.m_iface == iface)
+      {
+        return listener.Key;
+      }
     }
 
     // The config receiver is reported as -2 even when it has no stored entry.

@@ -130,16 +130,17 @@ public partial class NetworkSelectionSubpanel : Panel
         // Computed from the label texts, not from m_network_info, so it reflects whatever the
         // labels currently show.
         string interface_str = NetworkInformation.GetEquivalentInterface(m_interface_label.Text, m_netmask_label.Text);
+
+        // Keep 0.0.0.0 as the interface when subscribing and unsubscribing
+        if (m_interface_label.Text == "0.0.0.0")
+        {
+            interface_str = m_interface_label.Text;
+        }
        
         if (button_pressed)
         {   
             m_is_selected = true;
 
-            // Keep 0.0.0.0 as the interface when subscribing
-            if (m_interface_label.Text == "0.0.0.0")
-            {
-                interface_str = m_interface_label.Text;
-            }
             m_network_manager.AddNetwork(m_network_info.AddressStr, m_network_info.Port, interface_str, true);
         }
         else

@@ -25,8 +25,8 @@ public partial class NetworkSettingSubpanel : Panel
 
     readonly Regex IP_ADDRESS_FORMAT = new Regex(@"^(?:[0-9]{1,3}\.){3}[0-9]{1,3}$");
     /// <summary>
-    /// One to five digits only; values above 65535, such as "99999", still pass, and "0" is
-    /// accepted.
+    /// One to five digits only, and "0" is accepted; values above 65535, such as "99999", are
+    /// refused where the port is checked.
     /// </summary>
     readonly Regex PORT_FORMAT = new Regex(@"^[0-9]{1,5}$");
     Color DEFAULT_TEXT_COLOR = Colors.WHITE;
@@ -139,7 +139,7 @@ public partial class NetworkSettingSubpanel : Panel
 
     private void ValidatePort(string text, LineEdit entry)
     {
-        if (!PORT_FORMAT.IsMatch(text))
+        if (!PORT_FORMAT.IsMatch(text) || !UInt16.TryParse(text, out _))
         {
             entry.AddThemeColorOverride("font_color", Colors.INVALID_TEXT_COLOR);
         }
@@ -197,7 +197,7 @@ public partial class NetworkSettingSubpanel : Panel
             valid = false;
         }
 
-        if (!PORT_FORMAT.IsMatch(m_port_entry.Text))
+        if (!PORT_FORMAT.IsMatch(m_port_entry.Text) || !UInt16.TryParse(m_port_entry.Text, out _))
         {
             valid = false;
         }

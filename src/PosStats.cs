@@ -14,7 +14,10 @@ public class PosStats
 		{
 			Vector3 temp_data_point = new Vector3(x, y, z);
 
+			// Under the mutex that GetStats reads the average under
+			m_data_mutex.WaitOne();
 			m_average.AddData(temp_data_point);
+			m_data_mutex.ReleaseMutex();
 		}
 
 		// Always increment packets received

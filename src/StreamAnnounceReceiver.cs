@@ -105,8 +105,8 @@ public partial class StreamAnnounceReceiver : Node
         {
             return;
         }
-        // The dictionary itself is changed outside the mutex while _Process reads it under the
-        // lock.
+        // The dictionary is changed under the same mutex that _Process reads it under.
+        m_update_mutex.Lock();
         if (m_stream_information.TryGetValue(serial_Number, out var stream_info_ref))
         {
             stream_info_ref.m_ip = stream_info.mDestIp;
@@ -124,7 +124,6 @@ public partial class StreamAnnounceReceiver : Node
             m_stream_information[serial_Number].m_interface = stream_info.mInterfaceIp;
             m_stream_information[serial_Number].m_netmask = stream_info.mInterfaceNetmask;
         }
-        m_update_mutex.Lock();
         m_updated_information.Add(serial_Number);
         m_update_mutex.Unlock();
     }
@@ -132,6 +131,7 @@ public partial class StreamAnnounceReceiver : Node
     public void ProcessHostname(uint serial_number, uint sequence, CdpDataItem data_item)
     {
         var hostname_info = new CdpHostnameAnnounce(data_item.GetData());
+        m_update_mutex.Lock();
         if (m_stream_information.TryGetValue(serial_number, out var stream_info_ref))
         {
             stream_info_ref.m_host_name = hostname_info.mHostname;
@@ -142,7 +142,6 @@ public partial class StreamAnnounceReceiver : Node
             m_stream_information[serial_number] = new();
             m_stream_information[serial_number].m_host_name = hostname_info.mHostname;
         }
-        m_update_mutex.Lock();
         m_updated_information.Add(serial_number);
         m_update_mutex.Unlock();
     }
@@ -150,6 +149,7 @@ public partial class StreamAnnounceReceiver : Node
     public void ProcessInstanceName(uint serial_number, uint sequence, CdpDataItem data_item)
     {
         var instance_name_info = new CdpInstanceNameAnnounce(data_item.GetData());
+        m_update_mutex.Lock();
         if (m_stream_information.TryGetValue(serial_number, out var stream_info_ref))
         {
             stream_info_ref.m_instance_name = instance_name_info.mInstanceName;
@@ -159,7 +159,6 @@ public partial class StreamAnnounceReceiver : Node
             m_stream_information[serial_number] = new();
             m_stream_information[serial_number].m_instance_name = instance_name_info.mInstanceName;
         }
-        m_update_mutex.Lock();
         m_updated_information.Add(serial_number);
         m_update_mutex.Unlock();
     }

@@ -573,7 +573,7 @@ public partial class BoundaryGrid : Node3D
 		Newtonsoft.Json.Linq.JObject json_file = Newtonsoft.Json.JsonConvert.DeserializeObject<Newtonsoft.Json.Linq.JObject>(data);
 
 		// If the root doesn't contain the boundary item, set to defaults
-		if (json_file == null)
+		if (json_file == null || json_file["boundary_grid_settings"] == null)
 		{
 			DEFAULT_BOUNDS.CopyTo(m_bounds, 0);
 			DEFAULT_LIMITS.CopyTo(m_position_limits, 0);
@@ -583,6 +583,7 @@ public partial class BoundaryGrid : Node3D
 				m_custom_visibilities[i] = true;
 				m_walls[i].Visible = true;
 			}
+			Resize();
 			return;
 		}
 

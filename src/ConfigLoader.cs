@@ -310,6 +310,13 @@ public partial class ConfigLoader : Node
         // Reset Viewer To Default Config, Handle Error Messages
         catch (Exception e)
         {
+            // The running folder may have been deleted above, so its assets directory is made
+            // again for later saves
+            if (!Directory.Exists(Path.Combine(EXECUTABLE_DIRECTORY, RUNNING_CONFIG_DIRECTORY, ASSETS_DIRECTORY)))
+            {
+                Directory.CreateDirectory(Path.Combine(EXECUTABLE_DIRECTORY, RUNNING_CONFIG_DIRECTORY, ASSETS_DIRECTORY));
+            }
+
             // Clearing Viewer Configuration To Default
             foreach (Tuple<SaveFunction, LoadFunction> subscription in m_viewer_config_subscriptions)
             {
@@ -325,11 +332,6 @@ public partial class ConfigLoader : Node
                 if (filename == ConfigLoader.DEFAULT_VIEWER_CONFIG_FILENAME)
                 {
                     m_message_window.Print("Default Config File Not Found", Colors.ERROR_MESSAGE_COLOR);
-                    // Create Default Assets Directory
-                    if (!Directory.Exists(Path.Combine(EXECUTABLE_DIRECTORY, RUNNING_CONFIG_DIRECTORY, ASSETS_DIRECTORY)))
-                    {
-                        Directory.CreateDirectory(Path.Combine(EXECUTABLE_DIRECTORY, RUNNING_CONFIG_DIRECTORY, ASSETS_DIRECTORY));
-                    }
                 }
                 // Failed To Find Specified
                 else

@@ -175,11 +175,13 @@ public partial class DeviceListPopup : Popup
         // Don't nav to device when nothing is selected
         uint serial = SerialNumber.FromString(m_serial_label.Text);
         // An empty label or a serial that is no longer in the dictionary leaves the view where it
-        // is.
-        if (!m_devices.m_device_dict.ContainsKey(serial))
+        // is. The lookup is locked, as the network thread adds and removes devices.
+        m_devices.m_device_mutex.Lock();
+        m_devices.m_device_dict.TryGetValue(serial, out Device device);
+        m_devices.m_device_mutex.Unlock();
+        if (device == null)
             return;
 
-        Device device = m_devices.m_device_dict[serial];
         m_main.SelectFocus(device);
     }
 }

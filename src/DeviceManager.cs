@@ -196,7 +196,9 @@ public partial class DeviceManager : Node3D
     public string SaveViewerConfig()
     {
         // Live devices may hold settings edited since they were cached, so they are copied into
-        // the cache first and the output covers both on-screen and remembered devices.
+        // the cache first and the output covers both on-screen and remembered devices. Both are
+        // read under the device mutex, as the network thread spawns and removes devices.
+        m_device_mutex.Lock();
         foreach (KeyValuePair<uint, Device> item in m_device_dict)
         {
             uint serial;
@@ -213,6 +215,7 @@ public partial class DeviceManager : Node3D
             (serial, device) = (item.Key, item.Value);
             devices_to_be_serialized_dict.Add(SerialNumber.ToString(serial), device);
         }
+        m_device_mutex.Unlock();
 
         var settings = new JsonSerializerSettings
         {
@@ -483,7 +486,9 @@ public partial class DeviceManager : Node3D
         // Clear data
         m_max_quality_serial = 0;
         m_average_quality_data.Clear();
+        m_device_mutex.Lock();
         m_anchor_status_data.Clear();
+        m_device_mutex.Unlock();
     }
 
     public uint GetHeatmapFocus()
@@ -733,6 +738,7 @@ public partial class DeviceManager : Node3D
     public void ToggleDeviceNames(bool button_pressed)
     {
         m_ignore_device_names = button_pressed;
+        m_device_mutex.Lock();
         if (m_ignore_device_names)
         {
             foreach (KeyValuePair<uint, Device> item in m_device_dict)
@@ -756,6 +762,7 @@ public partial class DeviceManager : Node3D
                 }
             }
         }
+        m_device_mutex.Unlock();
     }
 
     public void UpdateTagLabelVisibility(bool is_to_show)
@@ -854,6 +861,7 @@ public partial class DeviceManager : Node3D
     // Broadcasts the entered mesh and collision shapes to all tags. ignore_custom is used by the orientation toggle and when loading a new viewer config file
     public void UpdateAllTagMeshes(Mesh mesh, Shape3D collision_shape, bool ignore_custom = false)
     {
+        m_device_mutex.Lock();
         foreach (var (_, item) in m_device_dict)
         {
             if (item is Tag tag)
@@ -873,6 +881,7 @@ public partial class DeviceManager : Node3D
                 }
             }
         }
+        m_device_mutex.Unlock();
     }
 
     public void UpdateAllAnchorMeshes(Mesh mesh, Shape3D collision_shape, bool ignore_custom = false)
@@ -987,6 +996,8 @@ public partial class DeviceManager : Node3D
     public void UpdateAnchorStatusData(uint serial, CdpAnchorStatus status)
     {
         // Anchor status data only gets worked on if we're in heatmap mode and keyed on the focused data 
+        // It is written under the device mutex that VisualizeHeatmap reads and clears it under
+        m_device_mutex.Lock();
         if (m_heatmap_focused_device_serial != 0)
         {
             // The serial we assume is the focused serial because of the owner of this cdp packet
@@ -1000,6 +1011,7 @@ public partial class DeviceManager : Node3D
                 m_anchor_status_data[serial] = status;
             }
         }
+        m_device_mutex.Unlock();
     }
 
     public void ProcessInfrastructurePacket(uint serial, uint sequence, CdpDataItem data)

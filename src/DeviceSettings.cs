@@ -47,8 +47,7 @@ public class DeviceSettings
 
     /// <summary>
     /// Deep copy: m_custom_color gets a fresh CustomColor so edits to the copy never reach this
-    /// instance. belongs_to_anchor is not carried over, so a copied color always reads as a tag
-    /// color.
+    /// instance, with its anchor flag carried over.
     /// </summary>
     public DeviceSettings Copy()
     {
@@ -61,6 +60,7 @@ public class DeviceSettings
         {
             return_settings.m_custom_color = new CustomColor();
             return_settings.m_custom_color.SetCustomColor(this.m_custom_color.GetCustomColor());
+            return_settings.m_custom_color.SetBelongsToAnchor(this.m_custom_color.DoesBelongToAnchor());
         }
         return_settings.m_tag_smoothing = this.m_tag_smoothing;
         return_settings.m_quality_filter = this.m_quality_filter;

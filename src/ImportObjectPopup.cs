@@ -25,6 +25,8 @@ public partial class ImportObjectPopup : Popup
     private const int ASPECT_INDENTATION = 11;
 
     private string m_file_path = "";
+    // Whether m_file_path was imported here, rather than picked from the stored assets
+    private bool m_file_imported = false;
 
     // Components
     private ObjectManager m_objects;
@@ -78,9 +80,9 @@ public partial class ImportObjectPopup : Popup
             m_prev_type_selected = m_type_dropdown.GetItemId(m_type_dropdown.Selected);
 
             m_asset_dropdown.Visible =  Object3D.CUSTOM_TYPES.Contains((Object3D.ObjectType)m_prev_type_selected);
-            // Drops the asset loaded for the old type before the dropdown is rebuilt for the new
-            // one.
-            if(m_file_path != "") {
+            // Drops the asset imported for the old type before the dropdown is rebuilt for the new
+            // one. A stored asset that was only picked stays.
+            if(m_file_path != "" && m_file_imported) {
                 m_config_loader.DeleteAsset(m_file_path);
             }
             ResetAssetDropdown();
@@ -544,8 +546,8 @@ public partial class ImportObjectPopup : Popup
             }
 
             m_import_box.Visible = false;
-            // Removes the asset of the previous selection before the new path is taken.
-            if(m_file_path != "") {
+            // Removes the asset imported before the new path is taken; a picked stored asset stays.
+            if(m_file_path != "" && m_file_imported) {
                 m_config_loader.DeleteAsset(m_file_path);
             }
             ResetAssetDropdown();
@@ -782,6 +784,7 @@ public partial class ImportObjectPopup : Popup
     /// </summary>
     private void ResetAssetDropdown() {
         m_file_path = "";
+        m_file_imported = false;
         m_file_path_label.Text = NO_FILE_MESSAGE;
         m_submit_button.Disabled = true;
 
@@ -807,7 +810,7 @@ public partial class ImportObjectPopup : Popup
 
     private void ImportAsset(string path) {
         // Each import replaces the last one, so the asset copied before is deleted first.
-        if(m_file_path != "") {
+        if(m_file_path != "" && m_file_imported) {
             m_config_loader.DeleteAsset(m_file_path);
         }
         // The label shows the picked file name even if loading then fails.
@@ -822,6 +825,7 @@ public partial class ImportObjectPopup : Popup
             // The stored path is the destination returned by the loader, not the path the user
             // picked.
             m_file_path = destination_string;
+            m_file_imported = true;
             m_submit_button.Disabled = false;
             Object3D vis_image = m_objects.m_object_dict[VISUALIZATION_OBJECT_NAME];
             vis_image.m_object_properties.m_file_path = destination_string;
@@ -840,6 +844,7 @@ public partial class ImportObjectPopup : Popup
             return;
         }
         m_file_path = asset_destination_string;
+        m_file_imported = true;
         m_submit_button.Disabled = false;
         Object3D vis_asset = m_objects.m_object_dict[VISUALIZATION_OBJECT_NAME];
         vis_asset.m_object_properties.m_file_path = asset_destination_string;

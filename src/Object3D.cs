@@ -129,9 +129,9 @@ public partial class Object3D : Node3D, IFocusable
 		m_mesh.Mesh = null;
 		m_mesh.Mesh = new_mesh;
 		m_mesh.GetNode<CollisionShape3D>("Area3D/CollisionShape3D").Shape = collision_shape;
-		// Colour is reapplied so the override material is set on the new mesh's surfaces. On a
-		// locked object this returns early and the colour is not reapplied.
-		SetColor(m_current_color);
+		// Colour is reapplied so the override material is set on the new mesh's surfaces, also on
+		// a locked object.
+		SetColor(m_current_color, true);
 	}
 
 	//  Position handling

@@ -125,6 +125,9 @@ public partial class ObjectListPopup : Popup
 			{
 				m_objects.ClearObjects(true);
 			};
+			// The dialog is freed once it is answered or closed.
+			confirm_delete.Confirmed += confirm_delete.QueueFree;
+			confirm_delete.Canceled += confirm_delete.QueueFree;
 
 			confirm_delete.AddCancelButton("Cancel");
 

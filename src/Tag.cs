@@ -150,9 +150,10 @@ public partial class Tag : Device
     {
         // Configure trail lager to shrink from the tag instead of constant width
         m_trail.Curve.ClearPoints();
-        // A single point gives the trail a width of 0.16 times the scale. For example, scale 2
-        // gives a width of 0.32.
+        // At the tag the trail is 0.16 times the scale wide, for example 0.32 at scale 2, and it
+        // narrows to nothing at its end.
         m_trail.Curve.AddPoint(new Vector2(0.0f, BASE_TRAIL_WIDTH * new_scale));
+        m_trail.Curve.AddPoint(new Vector2(1.0f, 0.0f));
     }
 
     /**

@@ -16,4 +16,17 @@ public class DeviceSettingsTests
         // Serial number visibility always follows the global setting.
         Assert.Equal(DEVICE_SERIAL_NUMBERS_VISIBILITY_STATE.HIDE_ALL, device.m_show_serial_numbers);
     }
+
+    [Fact]
+    public void ACopyOfAnAnchorsSettingsStaysAnAnchors()
+    {
+        var anchor = new DeviceSettings { m_custom_color = new CustomColor() };
+        anchor.m_custom_color.SetCustomColor(0.2f, 0.4f, 0.6f);
+        anchor.m_custom_color.SetBelongsToAnchor(true);
+
+        DeviceSettings copy = anchor.Copy();
+
+        Assert.True(copy.IsAnchor());
+        Assert.Equal(anchor.m_custom_color, copy.m_custom_color);
+    }
 }

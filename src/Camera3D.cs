@@ -324,9 +324,9 @@ public partial class Camera3D : Godot.Camera3D
             Translate(new Vector3(MOVE_SPEED * (float)delta * distance, 0, 0));
         }
         else if(Input.IsActionJustPressed("CameraSave")) {
-            // Returns -1 when no number key is held, and indexing the slot array with -1 would
-            // throw.
+            // Returns -1 when no number key is held, and then there is no slot to load.
             var key_number = GetNumKeyPressed();
+            if (key_number < 0) return;
             if (m_camera_settings[key_number] != null) {
                 LoadCameraFromSettings(m_camera_settings[key_number]);
                 m_message_window.Print($"Loading Camera {key_number} Settings");
@@ -436,9 +436,9 @@ public partial class Camera3D : Godot.Camera3D
             RotateAround(Position, Transform.Basis.Z, ROTATION_SPEED * (float)Math.PI * (float)delta);
         }
         else if(Input.IsActionJustPressed("CameraSave")) {
-            // Same -1 case as in NothingHeld: saving with no number key held would write to slot
-            // -1 and throw.
+            // Same -1 case as in NothingHeld: with no number key held there is no slot to save to.
             var key_number = GetNumKeyPressed();
+            if (key_number < 0) return;
             var position = GlobalPosition;
             var rotation = new Quaternion(Basis);
             var perspective = Projection == ProjectionType.Perspective;

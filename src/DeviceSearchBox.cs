@@ -62,28 +62,28 @@ public partial class DeviceSearchBox : VBoxContainer
             cursor_pos--;
         }
 
+        // The caret moves back over the colons before it, which are removed with the others.
+        cursor_pos -= res.Substring(0, cursor_pos).Split(':').Length - 1;
         res = res.Replace(":", ""); // Remove Colons
-
-        // The caret only moves past an inserted colon while typing, never while deleting.
-        int cursor_increment = text_added ? 1 : 0;
 
         // Insert Colons
         if (res.Length >= 3)
         {
-            // Colons come after every two chars, for example "AB12C" becomes "AB:12:C".
+            // Colons come after every two chars, for example "AB12C" becomes "AB:12:C". The caret
+            // moves past an inserted colon only when the colon lands before it.
             res = res.Insert(2, ":");
-            cursor_pos += cursor_increment;
+            if (cursor_pos > 2) cursor_pos++;
         }
         if (res.Length >= 6)
         {
             res = res.Insert(5, ":");
-            cursor_pos += cursor_increment;
+            if (cursor_pos > 5) cursor_pos++;
         }
 
         // Don't allow rest of the text to be written past the max length of the serial number.
         if (res.Length > 10)
         {
-            res = res.Remove(res.Length - 1);
+            res = res.Remove(10);
         }
 
         m_text.Text = res;

@@ -57,7 +57,7 @@ public partial class ExternalLicensesPopup : Popup
         panel_stylebox.SetBorderWidthAll(2);
         panel_stylebox.SetCornerRadiusAll(10);
         panel_stylebox.SetContentMarginAll(5);
-        text_panel.AddThemeStyleboxOverride("normal", panel_stylebox);
+        text_panel.AddThemeStyleboxOverride("panel", panel_stylebox);
 
         MarginContainer margin = new();
         margin.AddThemeConstantOverride("margin_top", TEXT_VERTICAL_MARGIN);

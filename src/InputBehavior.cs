@@ -132,13 +132,15 @@ public partial class InputBehavior : Node
 	public override void _UnhandledInput(InputEvent @event)
 	{
 		// Handle zooming in different cases based on whether mouse tracking is on or not.
-		if (Input.IsActionJustReleased("ZoomOut") && !m_camera.m_mouse_click_held)
+		// The event itself is checked, so each wheel notch zooms once however many events arrive
+		// in the frame.
+		if (@event.IsActionReleased("ZoomOut") && !m_camera.m_mouse_click_held)
 		{
 			// Wheel zoom is ignored while the mouse button is held, so dragging and zooming don't
 			// mix.
 			m_camera.ZoomOut();
 		}
-		else if (Input.IsActionJustReleased("ZoomIn") && !m_camera.m_mouse_click_held)
+		else if (@event.IsActionReleased("ZoomIn") && !m_camera.m_mouse_click_held)
 		{
 			m_camera.ZoomIn();
 		}

@@ -44,6 +44,10 @@ public partial class Main : Node3D
 	//ASSUMPTION: Expects Main's reachable nodes are not changed
     public override void _Ready()
     {
+		//numbers are typed and shown with a decimal point, as the entry checks expect, whatever the system's language
+		System.Globalization.CultureInfo.DefaultThreadCurrentCulture = System.Globalization.CultureInfo.InvariantCulture;
+		System.Globalization.CultureInfo.CurrentCulture = System.Globalization.CultureInfo.InvariantCulture;
+
 		m_navbar = GetNode<Navbar>("UserInterface/Navbar");
 		m_devices = GetNode<DeviceManager>("Environment/DeviceManager");
 		m_camera = GetNode<Camera3D>("Environment/Camera3D");

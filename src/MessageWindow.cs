@@ -192,8 +192,10 @@ public partial class MessageWindow : Control
 		if (m_is_auto_hide_enabled)
 		{
 			// A negative time restarts the timer with its current wait time, which is the fade
-			// delay set by earlier Start calls.
+			// delay set by earlier Start calls. A fade still running is stopped, or it would hide
+			// the new message.
 			m_fade_out_timer.Start(-1);
+			m_fade_out_animation?.Kill();
 			Modulate = m_original_color;
 			Visible = true;
 		}
@@ -287,7 +289,10 @@ public partial class MessageWindow : Control
 			m_fade_out_timer.Start(-1);
 		} else
 		{
+			// A fade still running is stopped too, so the window stays shown.
 			m_fade_out_timer.Stop();
+			m_fade_out_animation?.Kill();
+			Modulate = m_original_color;
 		}
 	}
 
@@ -358,6 +363,12 @@ public partial class MessageWindow : Control
 
 	private void HideOverflowMessage() {
 		if(m_is_showing_full_history) {
+			return;
+		}
+
+		// With a type filter the overflow is counted among the rows of that type.
+		if (m_unfiltered_message_type != Message.MessageType.ALL) {
+			ApplyMessageFilter(m_unfiltered_message_type);
 			return;
 		}
 

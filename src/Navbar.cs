@@ -785,6 +785,7 @@ public partial class Navbar : Control
                 // of running it as a file.
                 reference_link.StartInfo.UseShellExecute = true;
                 reference_link.Start();
+                reference_link.Dispose();
                 break;
 
             // keyboard shortcuts
@@ -857,7 +858,10 @@ public partial class Navbar : Control
             file_dialog.CurrentFile = default_filename;
         }
         // The dialog is added to the viewport, not to this node, so hiding the navbar or
-        // reordering its children does not affect it. Nothing shown here ever frees it.
+        // reordering its children does not affect it. It is freed once a file is chosen or the
+        // dialog is cancelled.
+        file_dialog.FileSelected += (string path) => file_dialog.QueueFree();
+        file_dialog.Canceled += file_dialog.QueueFree;
         GetViewport().AddChild(file_dialog);
         return file_dialog;
     }

@@ -171,6 +171,9 @@ public partial class Panel : VBoxContainer {
 		// Confirmed fires only for the OK button, not for Cancel.
 		new_accept_dialog.Confirmed += confirmed;
 		new_accept_dialog.AddCancelButton("Cancel");
+		// The dialog is freed once it is answered or closed.
+		new_accept_dialog.Confirmed += new_accept_dialog.QueueFree;
+		new_accept_dialog.Canceled += new_accept_dialog.QueueFree;
 
 		new_accept_dialog.Show();
 		AddChild(new_accept_dialog);

@@ -52,7 +52,7 @@ public class CdpDataBoundingZone
 
     // Represents value in meters.  Measured used for all values is millimeters.  
     // e.g. 1 Meter = 1,000 millimeters.
-    private const int MM_PER_M = 1000;
+    private const float MM_PER_M = 1000.0f;
 
     private short mShapeType;
     private Vector3 mScaleVector;
@@ -137,22 +137,22 @@ public class CdpDataBoundingZone
         int zMax = BitConverter.ToInt32(itemData, index);
 
         // float xDistance represents the width across the bounding box in meters.
-        float xDistance = (xMax - xMin) / 1000.0f;
+        float xDistance = (xMax - xMin) / MM_PER_M;
 
         // float yDistance represents the extent along the y-axis of the bounding box in meters.
-        float yDistance = (yMax - yMin) / 1000.0f;
+        float yDistance = (yMax - yMin) / MM_PER_M;
 
         // float zDistance represents the extent along the z-axis of the bounding box in meters.
-        float zDistance = (zMax - zMin) / 1000.0f;
+        float zDistance = (zMax - zMin) / MM_PER_M;
 
         // float xAxis represents the center coordinate along the x-axis in meters.
-        float xPosition = (xMin / (float)MM_PER_M) + (xDistance / 2.0f);
+        float xPosition = (xMin / MM_PER_M) + (xDistance / 2.0f);
 
         // float yAxis represents the center coordinate along the y-axis in meters.
-        float yPosition = (yMin / (float)MM_PER_M) + (yDistance / 2.0f);
+        float yPosition = (yMin / MM_PER_M) + (yDistance / 2.0f);
 
         // float zAxis represents the center coordinate along the z-axis in meters.
-        float zPosition = (zMin / (float)MM_PER_M) + (zDistance / 2.0f);
+        float zPosition = (zMin / MM_PER_M) + (zDistance / 2.0f);
 
         // The message's y and z are swapped into the Godot vector, so message z becomes the
         // vertical axis. Example: xMin 1000, xMax 3000 gives scale 2 m and center 2 m.
@@ -189,22 +189,22 @@ public class CdpDataBoundingZone
         int height = BitConverter.ToInt32(itemData, index);
 
         // float xDistance represents the width across the cylinder in meters.
-        float xDistance = (radius * 2) / 1000.0f;
+        float xDistance = (radius * 2) / MM_PER_M;
 
         // float yDistance represents half the height of the cylinder in meters.
-        float yDistance = (height / 2) / 1000.0f;
+        float yDistance = (height / 2) / MM_PER_M;
 
         // float zDistance represents the width across the cylinder in meters.
-        float zDistance = (radius * 2) / 1000.0f;
+        float zDistance = (radius * 2) / MM_PER_M;
 
         // float xAxis represents the center coordinate along the x-axis in meters.
-        float xPosition = centerX / 1000.0f;
+        float xPosition = centerX / MM_PER_M;
 
         // float yAxis represents the center coordinate along the y-axis in meters.
-        float yPosition = (centerZ / (float)MM_PER_M) + yDistance;
+        float yPosition = (centerZ / MM_PER_M) + yDistance;
 
         // float zAxis represents the center coordinate along the z-axis in meters.
-        float zPosition = bottom / 1000.0f;
+        float zPosition = bottom / MM_PER_M;
 
         // The height is halved with integer division before it is converted, so an odd height in
         // millimetres loses 0.5 mm. Example: height 3001 gives a y scale of 1.5.

@@ -79,11 +79,11 @@ public class CdpDataCoordinates
     public byte[] ConvertToByteArray()
     {
         // The metre values are written back as the int32 millimetres they were read from.
-        byte[] colorBytesX = BitConverter.GetBytes((int)Math.Round(this.mX / CDP_COORDINATE_TO_SCREEN_SCALAR_CONVERSION));
-        byte[] colorBytesY = BitConverter.GetBytes((int)Math.Round(this.mY / CDP_COORDINATE_TO_SCREEN_SCALAR_CONVERSION));
-        byte[] colorBytesZ = BitConverter.GetBytes((int)Math.Round(this.mZ / CDP_COORDINATE_TO_SCREEN_SCALAR_CONVERSION));
+        byte[] coordinateBytesX = BitConverter.GetBytes((int)Math.Round(this.mX / CDP_COORDINATE_TO_SCREEN_SCALAR_CONVERSION));
+        byte[] coordinateBytesY = BitConverter.GetBytes((int)Math.Round(this.mY / CDP_COORDINATE_TO_SCREEN_SCALAR_CONVERSION));
+        byte[] coordinateBytesZ = BitConverter.GetBytes((int)Math.Round(this.mZ / CDP_COORDINATE_TO_SCREEN_SCALAR_CONVERSION));
 
-        return Enumerable.Concat(Enumerable.Concat(colorBytesX, colorBytesY), colorBytesZ).ToArray();
+        return Enumerable.Concat(Enumerable.Concat(coordinateBytesX, coordinateBytesY), coordinateBytesZ).ToArray();
     }
 
     /// <summary>

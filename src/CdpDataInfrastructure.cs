@@ -107,7 +107,7 @@ public class CdpDataInfrastructure
     {
         // The version must be set before parsing, because the field layout depends on it. An
         // unknown type leaves the default V1.
-        GetVersionType(versionType);
+        SetVersionType(versionType);
         mCoordinates = new CdpDataCoordinates();
         ReplaceWithBufferContents(itemData);
     }
@@ -143,7 +143,7 @@ public class CdpDataInfrastructure
         mConnectivityState = activeState;
         mSynchronizationState = lockState;
 
-        GetVersionType(versionType);
+        SetVersionType(versionType);
     }
 
     /// <summary>
@@ -164,7 +164,7 @@ public class CdpDataInfrastructure
             mSerialNumber = BitConverter.ToUInt32(itemData, index);
             index += 4;
             mCoordinates = new CdpDataCoordinates(itemData, index);
-            index += 12;
+            index += CdpDataCoordinates.SIZE;
         
             mConnectivityState = CdpDataInfrastructure.STATUS__ACTIVE;
             mSynchronizationState = CdpDataInfrastructure.STATUS__LOCKED;
@@ -188,7 +188,7 @@ public class CdpDataInfrastructure
 
             mCoordinates = new CdpDataCoordinates(itemData, index);
 
-            index += 12;
+            index += CdpDataCoordinates.SIZE;
 
             mRole = itemData[index];
             index++;
@@ -255,7 +255,7 @@ public class CdpDataInfrastructure
         }
     }
 
-    void GetVersionType(ushort versionType)
+    void SetVersionType(ushort versionType)
     {
         if (versionType == TYPE_V1)
         {

@@ -213,7 +213,7 @@ public class CdpDataPosition
 		}
 		
 		this.mCoordinates = new CdpDataCoordinates(itemData, index);
-		index += 0xC + 0x0;
+		index += CdpDataCoordinates.SIZE;
 
 		this.mQuality = BitConverter.ToUInt16(itemData, index);
 		index += 0x2;

@@ -46,13 +46,13 @@ public class CdpDeviceColor
 		// The serial number parameter
 		mSerialNumber = BitConverter.ToUInt32(itemData, 0);
 		// The red value of the color
-		mColorRed = (byte)itemData[4];
+		mColorRed = itemData[4];
 		// The green value of the color
-		mColorGreen = (byte)itemData[5];
+		mColorGreen = itemData[5];
 		// The blue value of the color
-		mColorBlue = (byte)itemData[6];
+		mColorBlue = itemData[6];
 		// The alpha value of the color
-		mColorAlpha = (byte)itemData[7];
+		mColorAlpha = itemData[7];
 	}
 
 	/// <summary>

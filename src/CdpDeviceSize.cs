@@ -50,9 +50,9 @@ public class CdpDeviceSize
 		// The serial number parameter
 		mSerialNumber = BitConverter.ToUInt32(itemData, 0);
 		// These are the scaling factors
-		mScaleX = (float)BitConverter.ToSingle(itemData, 4);
-		mScaleY = (float)BitConverter.ToSingle(itemData, 8);
-		mScaleZ = (float)BitConverter.ToSingle(itemData, 12);
+		mScaleX = BitConverter.ToSingle(itemData, 4);
+		mScaleY = BitConverter.ToSingle(itemData, 8);
+		mScaleZ = BitConverter.ToSingle(itemData, 12);
 	}
 
 	/// <summary>

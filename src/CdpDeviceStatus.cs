@@ -159,15 +159,15 @@ public class CdpDeviceStatus
 	// This function sets the version type to the appropriate value
 	private void SetVersionType(ushort versionType)
 	{
-		if (versionType == TYPE_V1) // Existing check for V1
+		if (versionType == TYPE_V1)
 		{
 			mVersion = DeviceStatusVersion.V1;
 		}
-		else if (versionType == TYPE_V2) // Existing check for V2
+		else if (versionType == TYPE_V2)
 		{
 			mVersion = DeviceStatusVersion.V2;
 		}
-        else if(versionType == TYPE_V3) // New check for V3
+        else if(versionType == TYPE_V3)
         {
             mVersion = DeviceStatusVersion.V3;
         }
@@ -201,11 +201,11 @@ public class CdpDeviceStatus
     // and _V3 are different lengths
     public static bool SizeIsValid(ushort dataSize, ushort versionType)
 	{
-		if (versionType == TYPE_V1) // Existing check for V1
+		if (versionType == TYPE_V1)
 		{
 			return (dataSize == SIZE_V1);
 		}
-		else if (versionType == TYPE_V2) // Existing check for V2
+		else if (versionType == TYPE_V2)
 		{
 			return (dataSize == SIZE_V2);
 		}

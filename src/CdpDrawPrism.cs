@@ -42,10 +42,8 @@ public class CdpDrawPrism
 		mColorGreen = itemData[NAME_SIZE + 1];
 		mColorBlue = itemData[NAME_SIZE + 2];
 		mColorAlpha = itemData[NAME_SIZE + 3];
-		var zMinTemp = BitConverter.ToInt32(itemData, NAME_SIZE + 4);	// Must copy to temp variable and convert because converting value in function var does not work
-		mZMin = zMinTemp / 1000.0f;
-		var zMaxTemp = BitConverter.ToInt32(itemData, NAME_SIZE + 8);
-		mZMax = zMaxTemp / 1000.0f;
+		mZMin = BitConverter.ToInt32(itemData, NAME_SIZE + 4) / 1000.0f;
+		mZMax = BitConverter.ToInt32(itemData, NAME_SIZE + 8) / 1000.0f;
 		mVertices = new List<Vector2>();
 		for (int i = NAME_SIZE + 12; i < itemData.Length; i += 8)
 		{

@@ -50,13 +50,13 @@ public class CdpNavModePosition
 		mSerialNumber = BitConverter.ToUInt32(itemData, index);
 		index += 4;
 		mCoordinates.ReplaceWithBufferContents(itemData, index);
-		index += 12;
+		index += CdpDataCoordinates.SIZE;
 	}
 
     // This function converts the CDP Nav Mode Position to CDP Position
     public CdpDataPosition ConvertToPositionData()
     {
-        var dataPosition = new CdpDataPosition((ushort)0x0100);
+        var dataPosition = new CdpDataPosition(CdpDataPosition.TYPE_V1);
         dataPosition.mCoordinates.mX = mCoordinates.mX;
         dataPosition.mCoordinates.mY = mCoordinates.mY;
         dataPosition.mCoordinates.mZ = mCoordinates.mZ;

@@ -54,7 +54,7 @@ public class CdpNodeStatusChange
 	// Constructor
 	public CdpNodeStatusChange(byte[] itemData, ushort versionType)
 	{
-		GetVersionType(versionType);
+		SetVersionType(versionType);
 		ReplaceWithBufferContents(itemData);
 	}
 
@@ -72,7 +72,7 @@ public class CdpNodeStatusChange
 		mSerialNumber = serialNumber;
 		mStatus = status;
 		mInterfaceID = interfaceID;
-		GetVersionType(versionType);
+		SetVersionType(versionType);
 	}
 
 	// This function replaces the data item with the data in the buffer.
@@ -92,10 +92,10 @@ public class CdpNodeStatusChange
 		}
 		else
 		{
-			mInterfaceID = (byte) itemData[index];
+			mInterfaceID = itemData[index];
 			index++;
 		}
-		mStatus = (byte) itemData[index];
+		mStatus = itemData[index];
 		index++;
 	}
 
@@ -104,7 +104,7 @@ public class CdpNodeStatusChange
 	//
 
 	// This function converts the type version to the appropriate enum value
-	private void GetVersionType(ushort versionType)
+	private void SetVersionType(ushort versionType)
 	{
 		if (versionType == TYPE_V1)
 		{

@@ -38,14 +38,14 @@ public partial class CdpObject : Node3D
 
         // Create subscriptions
         m_network.Subscribe(
-            0x80DD,
+            CdpDrawPrism.TYPE,
             CdpDrawPrism.SizeIsValid,
             new Callback(AddPrismFromCdpRawData)
         );
 
         // Each size validator filters items before its callback runs.
         m_network.Subscribe(
-            0x80DE,
+            CdpClearObject.TYPE,
             CdpClearObject.SizeIsValid,
             new Callback(ClearCdpObject)
         );

@@ -36,8 +36,8 @@ public class CdpPacket
         // A buffer shorter than the header is not a CDP packet
         if (packetBuffer.Length < HEADER_SIZE)
             return;
-        uint mark = BitConverter.ToUInt32(packetBuffer, 0);
-        var version = Encoding.UTF8.GetString(packetBuffer, 8, 7);
+        uint mark = BitConverter.ToUInt32(packetBuffer, MARK_LOCATION);
+        var version = Encoding.UTF8.GetString(packetBuffer, STRING_LOCATION, STRING_SIZE);
         // If the header doesn't contain the mark then it is not a CDP packet
         if (mark != CDP_HEADER__MARK)
             return;
@@ -49,8 +49,8 @@ public class CdpPacket
         { versionIndex = 2; }
         else
             return;
-        mSerialNumber = BitConverter.ToUInt32(packetBuffer, 16);
-        mSequence = BitConverter.ToUInt32(packetBuffer, 4);
+        mSerialNumber = BitConverter.ToUInt32(packetBuffer, SERIAL_NUM_LOCATION);
+        mSequence = BitConverter.ToUInt32(packetBuffer, SEQUENCE_LOCATION);
 
         // Extract all the data items from the packet if present. dataIndex
         // keeps track of where in the packet the next data item starts.

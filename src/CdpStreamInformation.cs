@@ -62,7 +62,7 @@ public class CdpStreamInformation
 		index += 4;
 		mInterfacePort = BitConverter.ToUInt16(itemData, index);
 		index += 2;
-		mTtl = (byte) itemData[index];
+		mTtl = itemData[index];
 		index++;
 		mName = Encoding.Default.GetString(itemData, index, itemData.Length - index).TrimEnd('\0');
 	}

@@ -108,7 +108,7 @@ public class CdpTimedRx
         }
         else
         {
-            mSequence = (byte)itemData[index];
+            mSequence = itemData[index];
             index++;
             mSourceSerialNumber = BitConverter.ToUInt32(itemData, index);
             index += 4;

@@ -61,11 +61,11 @@ public static class SerialNumber
             //a device is used. DONT TOUCH
             return 0; 
         }
-        var findIndex = keyStr.Split('-');
-        var serialNumber = SerialNumber.FromString(findIndex[0]);
+        var keyParts = keyStr.Split('-');
+        var serialNumber = SerialNumber.FromString(keyParts[0]);
         // A serial of 0 cannot be told apart from a parse failure, so it also yields 0; interface
         // IDs over 255 wrap when cast to byte.
-        if (serialNumber == 0 || !int.TryParse(findIndex[1], out var interfaceID))
+        if (serialNumber == 0 || !int.TryParse(keyParts[1], out var interfaceID))
         {
             return 0;
         }

@@ -59,11 +59,11 @@ public partial class NetworkManager : Node
   public override void _ExitTree()
   {
     // Callbacks are nodes owned here and freed on exit.
-    foreach (var x in m_subscriptions)
+    foreach (var subscription in m_subscriptions)
     {
-      foreach (var y in x.Value.Item2)
+      foreach (var callback in subscription.Value.Item2)
       {
-        y.QueueFree();
+        callback.QueueFree();
       }
     }
     base._ExitTree();
@@ -183,9 +183,9 @@ public partial class NetworkManager : Node
     }
     else
     {
-      List<Callback> l = new List<Callback>();
-      l.Add(callback);
-      m_subscriptions.Add(key, new Tuple<Func<ushort, ushort, bool>, List<Callback>>(sizeCheck,l));
+      List<Callback> callbacks = new List<Callback>();
+      callbacks.Add(callback);
+      m_subscriptions.Add(key, new Tuple<Func<ushort, ushort, bool>, List<Callback>>(sizeCheck,callbacks));
     }
     m_subscriptions_mutex.Unlock();
   }

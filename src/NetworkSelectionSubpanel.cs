@@ -26,7 +26,7 @@ public partial class NetworkSelectionSubpanel : Panel
 
     // Staleness of panel
     const int INDENTATION_AMOUNT = 6;
-    public long m_time_since_last_updated;
+    public long m_time_last_updated;
     const float TIME_UNTIL_STALE = 3.0f;
     const float TIME_UNTIL_DESTROY = 5.0f; // Amount of time since last updated for the host panel to be destroyed (in seconds)
 
@@ -93,7 +93,7 @@ public partial class NetworkSelectionSubpanel : Panel
         AddSubInfo("Netmask:", m_network_info.NetmaskStr, ref m_netmask_label, container);
 
         // Track time created
-        m_time_since_last_updated = Stopwatch.GetTimestamp();
+        m_time_last_updated = Stopwatch.GetTimestamp();
     }
 
 
@@ -164,44 +164,44 @@ public partial class NetworkSelectionSubpanel : Panel
     /// <summary>
     /// The label passed in should be the one showing this field, since only its text is rewritten.
     /// </summary>
-    public void UpdateIP(RichTextLabel from, UInt32 to)
+    public void UpdateIP(RichTextLabel label, UInt32 value)
     {
-        m_network_info.Address = to;
-        from.Text = m_network_info.AddressStr;
+        m_network_info.Address = value;
+        label.Text = m_network_info.AddressStr;
         SetUpdated();
     }
 
-    public void UpdatePort(RichTextLabel from, UInt16 to)
+    public void UpdatePort(RichTextLabel label, UInt16 value)
     {
         // Stores the new port and shows it in one step; the assignment's value is what gets
         // formatted.
-        from.Text = (m_network_info.Port = to).ToString();
+        label.Text = (m_network_info.Port = value).ToString();
         SetUpdated();
     }
 
-    public void UpdateInterface(RichTextLabel from, UInt32 to)
+    public void UpdateInterface(RichTextLabel label, UInt32 value)
     {
-        m_network_info.Interface = to;
-        from.Text = m_network_info.InterfaceStr;
+        m_network_info.Interface = value;
+        label.Text = m_network_info.InterfaceStr;
         SetUpdated();
     }
 
-    public void UpdateNetmask(RichTextLabel from, UInt32 to)
+    public void UpdateNetmask(RichTextLabel label, UInt32 value)
     {
-        m_network_info.Netmask = to;
-        from.Text = m_network_info.NetmaskStr;
+        m_network_info.Netmask = value;
+        label.Text = m_network_info.NetmaskStr;
         SetUpdated();
     }
 
-    public void UpdateString(RichTextLabel from, string to)
+    public void UpdateString(RichTextLabel label, string value)
     {
-        from.Text = to;
+        label.Text = value;
         SetUpdated();
     }
 
-    public void UpdateTitle(Label from, string to)
+    public void UpdateTitle(Label label, string value)
     {
-        from.Text = to;
+        label.Text = value;
         SetUpdated();
     }
 
@@ -212,14 +212,14 @@ public partial class NetworkSelectionSubpanel : Panel
     {
         // Elapsed ticks over Stopwatch.Frequency gives seconds, e.g. 30,000,000 ticks at
         // 10,000,000 per second is 3.0 s, which already counts as stale.
-        return (((float)(Stopwatch.GetTimestamp() - m_time_since_last_updated)) / (float)Stopwatch.Frequency) >= TIME_UNTIL_STALE; 
+        return (((float)(Stopwatch.GetTimestamp() - m_time_last_updated)) / (float)Stopwatch.Frequency) >= TIME_UNTIL_STALE; 
     }
 
     public bool PanelShouldBeDestroyed()
     {
         // Uses the same clock as the stale check, so with 3 s and 5 s a panel is stale for two
         // seconds before it qualifies for removal.
-        return (((float)(Stopwatch.GetTimestamp() - m_time_since_last_updated)) / (float)Stopwatch.Frequency) >= TIME_UNTIL_DESTROY; 
+        return (((float)(Stopwatch.GetTimestamp() - m_time_last_updated)) / (float)Stopwatch.Frequency) >= TIME_UNTIL_DESTROY; 
     }
 
     /// <summary>
@@ -231,6 +231,6 @@ public partial class NetworkSelectionSubpanel : Panel
         // A refresh re-enables the checkbox, so code that disables it for a stale entry gets it
         // back once new data arrives.
         m_network_select_box.Disabled = false;
-        m_time_since_last_updated = Stopwatch.GetTimestamp(); 
+        m_time_last_updated = Stopwatch.GetTimestamp(); 
     }
 }

@@ -30,14 +30,14 @@ public partial class NetworkSettingsPopup : Popup
 
 		}
 
-		HBoxContainer new_dev_container = new HBoxContainer();
-		new_dev_container.SizeFlagsHorizontal = Godot.Control.SizeFlags.ShrinkCenter;
+		HBoxContainer add_receiver_container = new HBoxContainer();
+		add_receiver_container.SizeFlagsHorizontal = Godot.Control.SizeFlags.ShrinkCenter;
 		var button = new Godot.Button();
-		new_dev_container.AddChild(button);
+		add_receiver_container.AddChild(button);
 		button.Pressed += () => AddEntry("UDP Receiver " + m_num_extra_receivers + ":");
 		button.SizeFlagsVertical = Godot.Control.SizeFlags.ShrinkCenter;
 		button.Text = "Add Receiving Address";
-		m_panel.AddChild(new_dev_container);
+		m_panel.AddChild(add_receiver_container);
 
 		HBoxContainer footer_hbox = new HBoxContainer();
 		m_apply_button = new Button();
@@ -90,7 +90,6 @@ public partial class NetworkSettingsPopup : Popup
 		// Parsing cannot throw here because Apply is only enabled when every panel is valid.
 		foreach (NetworkSettingSubpanel panel in m_panels)
 		{
-			var new_network = new NetworkInformation(panel.m_ip_entry.Text, UInt16.Parse(panel.m_port_entry.Text), panel.m_interface_entry.Text);
 			m_network_manager.AddNetwork(panel.m_ip_entry.Text, UInt16.Parse(panel.m_port_entry.Text), panel.m_interface_entry.Text
 			, saveable : true);
 		}

@@ -81,56 +81,56 @@ public partial class DeviceManager : Node3D
         m_pause_play = GetNode<PausePlay>("../../PausePlay");
         m_clear_cdp_color_spam_limiter = new SpamLimiter();
         m_clear_cdp_color_spam_limiter.m_spam_interval = CDP_COLOR_CLEAR_SPAM_INTERVAL;
-        m_network.Subscribe(5, CdpDataPressureLps.SizeIsValid, m_sensor_data.ProcessPressureLpsData);
-        m_network.Subscribe(300, CdpDataPressure.SizeIsValid, m_sensor_data.ProcessPressureData);
-        m_network.Subscribe(316, CdpDataPressure.SizeIsValid, m_sensor_data.ProcessPressureData);
-        m_network.Subscribe(6, CdpDataTemperatureLps.SizeIsValid, m_sensor_data.ProcessTemperatureLpsData);
-        m_network.Subscribe(302, CdpDataTemperature.SizeIsValid, m_sensor_data.ProcessTemperatureData);
-        m_network.Subscribe(318, CdpDataTemperature.SizeIsValid, m_sensor_data.ProcessTemperatureData);
-        m_network.Subscribe(1, CdpDataAccelerometerMpu.SizeIsValid, m_sensor_data.ProcessAccelerometerMpuData);
-        m_network.Subscribe(8, CdpDataAccelerometerMpu.SizeIsValid, m_sensor_data.ProcessAccelerometerMpuData);
-        m_network.Subscribe(297, CdpDataAccelerometer.SizeIsValid, m_sensor_data.ProcessAccelerometerData);
-        m_network.Subscribe(313, CdpDataAccelerometer.SizeIsValid, m_sensor_data.ProcessAccelerometerData);
-        m_network.Subscribe(378, CdpDataAccelerometer.SizeIsValid, m_sensor_data.ProcessAccelerometerData);
-        m_network.Subscribe(2, CdpDataGyroscopeMpu.SizeIsValid, m_sensor_data.ProcessGyroscopeMpuData);
-        m_network.Subscribe(9, CdpDataGyroscopeMpu.SizeIsValid, m_sensor_data.ProcessGyroscopeMpuData);
-        m_network.Subscribe(298, CdpDataGyroscope.SizeIsValid, m_sensor_data.ProcessGyroscopeData);
-        m_network.Subscribe(314, CdpDataGyroscope.SizeIsValid, m_sensor_data.ProcessGyroscopeData);
-        m_network.Subscribe(379, CdpDataGyroscope.SizeIsValid, m_sensor_data.ProcessGyroscopeData);
-        m_network.Subscribe(3, CdpDataMagnetometerMpu.SizeIsValid, m_sensor_data.ProcessMagnetometerMpuData);
-        m_network.Subscribe(299, CdpDataMagnetometer.SizeIsValid, m_sensor_data.ProcessMagnetometerData);
-        m_network.Subscribe(315, CdpDataMagnetometer.SizeIsValid, m_sensor_data.ProcessMagnetometerData);
-        m_network.Subscribe(380, CdpDataMagnetometer.SizeIsValid, m_sensor_data.ProcessMagnetometerData);
-        m_network.Subscribe(4, CdpDataQuaternion.SizeIsValid, m_sensor_data.ProcessQuaternionData);
-        m_network.Subscribe(10, CdpDataQuaternion.SizeIsValid, m_sensor_data.ProcessQuaternionData);
-        m_network.Subscribe(301, CdpDataQuaternion.SizeIsValid, m_sensor_data.ProcessQuaternionData);
-        m_network.Subscribe(317, CdpDataQuaternion.SizeIsValid, m_sensor_data.ProcessQuaternionData);
-        m_network.Subscribe(376, CdpDataQuaternion.SizeIsValid, m_sensor_data.ProcessQuaternionData);
-        m_network.Subscribe(309, CdpDataPosition.SizeIsValid, UpdateTag);
-        m_network.Subscribe(319, CdpDeviceName.SizeIsValid, UpdateDeviceName);
-        m_network.Subscribe(32960, CdpDeviceColor.SizeIsValid, UpdateDeviceColor);
-        m_network.Subscribe(32986, CdpClearDeviceColor.SizeIsValid, ClearDeviceColor);
-        m_network.Subscribe(310, CdpAnchorStatusArray.SizeIsValid, ProcessAnchorStatusArrayCdpData);
-        m_network.Subscribe(353, CdpAnchorStatusArray.SizeIsValid, ProcessAnchorStatusArrayCdpData);
-        m_network.Subscribe(259, CdpAnchorStatus.SizeIsValid, ProcessAnchorStatusCdpData);
-        m_network.Subscribe(261, CdpAnchorStatus.SizeIsValid, ProcessAnchorStatusCdpData);
-        m_network.Subscribe(270, CdpAnchorStatus.SizeIsValid, ProcessAnchorStatusCdpData);
-        m_network.Subscribe(296, CdpDeviceStatus.SizeIsValid, ProcessDeviceStatus);
-        m_network.Subscribe(312, CdpDeviceStatus.SizeIsValid, ProcessDeviceStatus);
-        m_network.Subscribe(32980, CdpDeviceStatus.SizeIsValid, ProcessDeviceStatus);
-        m_network.Subscribe(376, CdpDataQuaternion.SizeIsValid, UpdateOrientation);
-        m_network.Subscribe(317, CdpDataQuaternion.SizeIsValid, UpdateOrientation);
-        m_network.Subscribe(301, CdpDataQuaternion.SizeIsValid, UpdateOrientation);
-        m_network.Subscribe(10, CdpDataQuaternion.SizeIsValid, UpdateOrientation);
-        m_network.Subscribe(4, CdpDataQuaternion.SizeIsValid, UpdateOrientation);
-        m_network.Subscribe(258, CdpDataInfrastructure.SizeIsValid, ProcessInfrastructurePacket);
-        m_network.Subscribe(263, CdpDataInfrastructure.SizeIsValid, ProcessInfrastructurePacket);
-        m_network.Subscribe(272, CdpDataInfrastructure.SizeIsValid, ProcessInfrastructurePacket);
-        m_network.Subscribe(273, CdpDataInfrastructure.SizeIsValid, ProcessInfrastructurePacket);
-        m_network.Subscribe(311, CdpDataInfrastructure.SizeIsValid, ProcessInfrastructurePacket);
-        m_network.Subscribe(264, CdpNodeStatusChange.SizeIsValid, ProcessNodeStatusChange);
-        m_network.Subscribe(269, CdpNodeStatusChange.SizeIsValid, ProcessNodeStatusChange);
-        m_network.Subscribe(253, CdpLogMessage.SizeIsValid, m_message_window.PrintCdpMessage);
+        m_network.Subscribe(CdpDataPressureLps.TYPE, CdpDataPressureLps.SizeIsValid, m_sensor_data.ProcessPressureLpsData);
+        m_network.Subscribe(CdpDataPressure.TYPE_V1, CdpDataPressure.SizeIsValid, m_sensor_data.ProcessPressureData);
+        m_network.Subscribe(CdpDataPressure.TYPE_V2, CdpDataPressure.SizeIsValid, m_sensor_data.ProcessPressureData);
+        m_network.Subscribe(CdpDataTemperatureLps.TYPE, CdpDataTemperatureLps.SizeIsValid, m_sensor_data.ProcessTemperatureLpsData);
+        m_network.Subscribe(CdpDataTemperature.TYPE_V1, CdpDataTemperature.SizeIsValid, m_sensor_data.ProcessTemperatureData);
+        m_network.Subscribe(CdpDataTemperature.TYPE_V2, CdpDataTemperature.SizeIsValid, m_sensor_data.ProcessTemperatureData);
+        m_network.Subscribe(CdpDataAccelerometerMpu.TYPE_V1, CdpDataAccelerometerMpu.SizeIsValid, m_sensor_data.ProcessAccelerometerMpuData);
+        m_network.Subscribe(CdpDataAccelerometerMpu.TYPE_V2, CdpDataAccelerometerMpu.SizeIsValid, m_sensor_data.ProcessAccelerometerMpuData);
+        m_network.Subscribe(CdpDataAccelerometer.TYPE_V1, CdpDataAccelerometer.SizeIsValid, m_sensor_data.ProcessAccelerometerData);
+        m_network.Subscribe(CdpDataAccelerometer.TYPE_V2, CdpDataAccelerometer.SizeIsValid, m_sensor_data.ProcessAccelerometerData);
+        m_network.Subscribe(CdpDataAccelerometer.TYPE_V3, CdpDataAccelerometer.SizeIsValid, m_sensor_data.ProcessAccelerometerData);
+        m_network.Subscribe(CdpDataGyroscopeMpu.TYPE_V1, CdpDataGyroscopeMpu.SizeIsValid, m_sensor_data.ProcessGyroscopeMpuData);
+        m_network.Subscribe(CdpDataGyroscopeMpu.TYPE_V2, CdpDataGyroscopeMpu.SizeIsValid, m_sensor_data.ProcessGyroscopeMpuData);
+        m_network.Subscribe(CdpDataGyroscope.TYPE_V1, CdpDataGyroscope.SizeIsValid, m_sensor_data.ProcessGyroscopeData);
+        m_network.Subscribe(CdpDataGyroscope.TYPE_V2, CdpDataGyroscope.SizeIsValid, m_sensor_data.ProcessGyroscopeData);
+        m_network.Subscribe(CdpDataGyroscope.TYPE_V3, CdpDataGyroscope.SizeIsValid, m_sensor_data.ProcessGyroscopeData);
+        m_network.Subscribe(CdpDataMagnetometerMpu.TYPE, CdpDataMagnetometerMpu.SizeIsValid, m_sensor_data.ProcessMagnetometerMpuData);
+        m_network.Subscribe(CdpDataMagnetometer.TYPE_V1, CdpDataMagnetometer.SizeIsValid, m_sensor_data.ProcessMagnetometerData);
+        m_network.Subscribe(CdpDataMagnetometer.TYPE_V2, CdpDataMagnetometer.SizeIsValid, m_sensor_data.ProcessMagnetometerData);
+        m_network.Subscribe(CdpDataMagnetometer.TYPE_V3, CdpDataMagnetometer.SizeIsValid, m_sensor_data.ProcessMagnetometerData);
+        m_network.Subscribe(CdpDataQuaternion.TYPE_MPU_V1, CdpDataQuaternion.SizeIsValid, m_sensor_data.ProcessQuaternionData);
+        m_network.Subscribe(CdpDataQuaternion.TYPE_MPU_V2, CdpDataQuaternion.SizeIsValid, m_sensor_data.ProcessQuaternionData);
+        m_network.Subscribe(CdpDataQuaternion.TYPE_V1, CdpDataQuaternion.SizeIsValid, m_sensor_data.ProcessQuaternionData);
+        m_network.Subscribe(CdpDataQuaternion.TYPE_V2, CdpDataQuaternion.SizeIsValid, m_sensor_data.ProcessQuaternionData);
+        m_network.Subscribe(CdpDataQuaternion.TYPE_V3, CdpDataQuaternion.SizeIsValid, m_sensor_data.ProcessQuaternionData);
+        m_network.Subscribe(CdpDataPosition.TYPE_V3, CdpDataPosition.SizeIsValid, UpdateTag);
+        m_network.Subscribe(CdpDeviceName.TYPE, CdpDeviceName.SizeIsValid, UpdateDeviceName);
+        m_network.Subscribe(CdpDeviceColor.TYPE, CdpDeviceColor.SizeIsValid, UpdateDeviceColor);
+        m_network.Subscribe(CdpClearDeviceColor.TYPE, CdpClearDeviceColor.SizeIsValid, ClearDeviceColor);
+        m_network.Subscribe(CdpAnchorStatus.TYPE_V3, CdpAnchorStatusArray.SizeIsValid, ProcessAnchorStatusArrayCdpData);
+        m_network.Subscribe(CdpAnchorStatus.TYPE_V4, CdpAnchorStatusArray.SizeIsValid, ProcessAnchorStatusArrayCdpData);
+        m_network.Subscribe(CdpAnchorStatus.TYPE_V0, CdpAnchorStatus.SizeIsValid, ProcessAnchorStatusCdpData);
+        m_network.Subscribe(CdpAnchorStatus.TYPE_V1, CdpAnchorStatus.SizeIsValid, ProcessAnchorStatusCdpData);
+        m_network.Subscribe(CdpAnchorStatus.TYPE_V2, CdpAnchorStatus.SizeIsValid, ProcessAnchorStatusCdpData);
+        m_network.Subscribe(CdpDeviceStatus.TYPE_V1, CdpDeviceStatus.SizeIsValid, ProcessDeviceStatus);
+        m_network.Subscribe(CdpDeviceStatus.TYPE_V2, CdpDeviceStatus.SizeIsValid, ProcessDeviceStatus);
+        m_network.Subscribe(CdpDeviceStatus.TYPE_V3, CdpDeviceStatus.SizeIsValid, ProcessDeviceStatus);
+        m_network.Subscribe(CdpDataQuaternion.TYPE_V3, CdpDataQuaternion.SizeIsValid, UpdateOrientation);
+        m_network.Subscribe(CdpDataQuaternion.TYPE_V2, CdpDataQuaternion.SizeIsValid, UpdateOrientation);
+        m_network.Subscribe(CdpDataQuaternion.TYPE_V1, CdpDataQuaternion.SizeIsValid, UpdateOrientation);
+        m_network.Subscribe(CdpDataQuaternion.TYPE_MPU_V2, CdpDataQuaternion.SizeIsValid, UpdateOrientation);
+        m_network.Subscribe(CdpDataQuaternion.TYPE_MPU_V1, CdpDataQuaternion.SizeIsValid, UpdateOrientation);
+        m_network.Subscribe(CdpDataInfrastructure.TYPE_V1, CdpDataInfrastructure.SizeIsValid, ProcessInfrastructurePacket);
+        m_network.Subscribe(CdpDataInfrastructure.TYPE_V2, CdpDataInfrastructure.SizeIsValid, ProcessInfrastructurePacket);
+        m_network.Subscribe(CdpDataInfrastructure.TYPE_V3, CdpDataInfrastructure.SizeIsValid, ProcessInfrastructurePacket);
+        m_network.Subscribe(CdpDataInfrastructure.TYPE_V4, CdpDataInfrastructure.SizeIsValid, ProcessInfrastructurePacket);
+        m_network.Subscribe(CdpDataInfrastructure.TYPE_V5, CdpDataInfrastructure.SizeIsValid, ProcessInfrastructurePacket);
+        m_network.Subscribe(CdpNodeStatusChange.TYPE_V1, CdpNodeStatusChange.SizeIsValid, ProcessNodeStatusChange);
+        m_network.Subscribe(CdpNodeStatusChange.TYPE_V2, CdpNodeStatusChange.SizeIsValid, ProcessNodeStatusChange);
+        m_network.Subscribe(CdpLogMessage.TYPE_V1, CdpLogMessage.SizeIsValid, m_message_window.PrintCdpMessage);
         m_config_loader.UserPreferencesSubscribe(SaveUserPreferences, LoadUserPreferences);
         m_config_loader.ViewerConfigSubscribe(SaveViewerConfig, LoadViewerConfig);
     }
@@ -140,7 +140,7 @@ public partial class DeviceManager : Node3D
         m_time_since_last_recolor += delta;
         // The refresh rate is in redraws per second, so 10 gives a recolor at most every 0.1 s. A
         // rate of 0 makes the threshold infinite, so the heatmap would never redraw.
-        if (m_heatmap_mode_active && !m_pause_play.IsPaused() && m_time_since_last_recolor >= (float)1 / m_heatmap_refresh_rate)
+        if (m_heatmap_mode_active && !m_pause_play.IsPaused() && m_time_since_last_recolor >= 1.0f / m_heatmap_refresh_rate)
         {
             VisualizeHeatmap();
             m_time_since_last_recolor = 0.0;
@@ -178,18 +178,18 @@ public partial class DeviceManager : Node3D
             // Each key is optional, so a preferences file from fewer settings leaves the current
             // values alone.
             if (deviceSettings["ignore_device_names"] != null)
-                m_ignore_device_names = (bool)deviceSettings["ignore_device_names"].Value<bool>();
+                m_ignore_device_names = deviceSettings["ignore_device_names"].Value<bool>();
             if (deviceSettings["ignore_unconfigured_devices"] != null)
-                m_ignore_unconfigured_devices = (bool)deviceSettings["ignore_unconfigured_devices"].Value<bool>();
+                m_ignore_unconfigured_devices = deviceSettings["ignore_unconfigured_devices"].Value<bool>();
             if (deviceSettings["serial_number_size_scale"] != null)
-                m_serial_number_size_scale = (float)deviceSettings["serial_number_size_scale"].Value<float>();
+                m_serial_number_size_scale = deviceSettings["serial_number_size_scale"].Value<float>();
         }
         // Heatmap settings
         var heatmapSettings = preferences["heatmap_settings"];
         if (heatmapSettings != null)
         {
             if (heatmapSettings["color_scheme"] != null)
-                m_heatmap_color_scheme = (int)heatmapSettings["color_scheme"].Value<int>();
+                m_heatmap_color_scheme = heatmapSettings["color_scheme"].Value<int>();
         }
     }
 
@@ -199,20 +199,14 @@ public partial class DeviceManager : Node3D
         // the cache first and the output covers both on-screen and remembered devices. Both are
         // read under the device mutex, as the network thread spawns and removes devices.
         m_device_mutex.Lock();
-        foreach (KeyValuePair<uint, Device> item in m_device_dict)
+        foreach (var (serial, _) in m_device_dict)
         {
-            uint serial;
-            Device device;
-            (serial, device) = (item.Key, item.Value);
             CacheAllDeviceSettings(serial);
         }
         
         var devices_to_be_serialized_dict = new Dictionary<string, DeviceSettings>();
-        foreach (KeyValuePair<uint, DeviceSettings> item in m_device_settings_cache)
+        foreach (var (serial, device) in m_device_settings_cache)
         {
-            uint serial;
-            DeviceSettings device;
-            (serial, device) = (item.Key, item.Value);
             devices_to_be_serialized_dict.Add(SerialNumber.ToString(serial), device);
         }
         m_device_mutex.Unlock();
@@ -282,11 +276,8 @@ public partial class DeviceManager : Node3D
             {
                 // Make an entry in the device cache for each device in this file.
                 // They may not all there already but that is fine
-                foreach (KeyValuePair<string, JObject> kvp in devices.ToObject<Dictionary<string, JObject>>())
+                foreach (var (serial_number_str, device_settings) in devices.ToObject<Dictionary<string, JObject>>())
                 {
-                    string serial_number_str;
-                    JObject device_settings;
-                    (serial_number_str, device_settings) = (kvp.Key, kvp.Value);
                     // Keys use the same string form that SaveViewerConfig writes with
                     // SerialNumber.ToString.
                     uint serial_number = SerialNumber.FromString(serial_number_str);
@@ -499,11 +490,8 @@ public partial class DeviceManager : Node3D
     public void VisualizeHeatmap()
     {
         m_device_mutex.Lock();
-        foreach (KeyValuePair<uint, Device> serialDevicePair in m_device_dict) 
+        foreach (var (serial, device) in m_device_dict) 
         {
-            uint serial;
-            Device device;
-            (serial, device) = (serialDevicePair.Key, serialDevicePair.Value);
             // Is in focus
             if (serial == m_heatmap_focused_device_serial)
             {
@@ -545,8 +533,8 @@ public partial class DeviceManager : Node3D
                         }
                 }
                 // Calculate the chosen heatmap color for the quality value
-                float percentage = (float)m_average_quality_data[serial].GetAverage() / 
-                    (float)m_average_quality_data[m_max_quality_serial].GetAverage();
+                float percentage = m_average_quality_data[serial].GetAverage() / 
+                    m_average_quality_data[m_max_quality_serial].GetAverage();
                 device.SetColor(CalculateHeatmapColor(percentage), Colors.CUSTOM_MODE_PRIORITY);
             }
         }
@@ -559,11 +547,11 @@ public partial class DeviceManager : Node3D
     {
         // -1 and -2 are sentinels for inactive and bad. They are checked before the colour scheme
         // so they never get sampled from a gradient.
-        if (percentage_quality == -1f)
+        if (percentage_quality == Colors.INACTIVE_QUALITY)
         {
             return Colors.INACTIVE;
         }   
-        if (percentage_quality == -2f)
+        if (percentage_quality == Colors.BAD_QUALITY)
         {
             return Colors.BAD;
         }
@@ -571,9 +559,9 @@ public partial class DeviceManager : Node3D
         // loaded from preferences, falls back to green-to-red.
         switch (m_heatmap_color_scheme)
         {
-            case 1:
+            case (int)Colors.HEATMAP_COLOR_SCHEMES.IRONBOW:
                 return Colors.HEATMAP_IRONBOW.Sample(percentage_quality);
-            case 2:
+            case (int)Colors.HEATMAP_COLOR_SCHEMES.BLUE_MONO:
                 return Colors.HEATMAP_BLUE_MONO.Sample(percentage_quality);
             default:
                 return Colors.HEATMAP_GREEN_TO_RED.Sample(percentage_quality);
@@ -588,7 +576,7 @@ public partial class DeviceManager : Node3D
         // just around it and switched back on at once; everything after that touches the scene
         // tree only through CallDeferred.
         Godot.GodotThread.SetThreadSafetyChecksEnabled(false);
-		Device device = (Device)device_scene.Instantiate<T>();
+		Device device = device_scene.Instantiate<T>();
         Godot.GodotThread.SetThreadSafetyChecksEnabled(true);
         device.m_serial_number = serial_number;
         device.Position = startPos;
@@ -598,16 +586,15 @@ public partial class DeviceManager : Node3D
             // expected to be non-null here; tags pass no packet and never reach this branch.
             newAnch.CallDeferred(Anchor.MethodName.SetNewInfrastructureData, incoming_cdp_inf.ConvertToByteArray(),
                 incoming_cdp_inf.GetCdpTypeFromVersion());
-            device = newAnch;
         }
         m_sensor_data.AddNode(serial_number, device);
-        string str = SerialNumber.ToString(serial_number);
-        m_message_window.Print("Creating " + typeof(T).ToString().ToLower() + " with serial number " + str);
+        string serial_number_str = SerialNumber.ToString(serial_number);
+        m_message_window.Print("Creating " + typeof(T).ToString().ToLower() + " with serial number " + serial_number_str);
 		// The node is added to the tree on the main thread later, but it goes into the dictionary
 		// right away, so packets that arrive in between find it and queue deferred calls rather
 		// than spawning a second copy.
 		m_devices.CallDeferred(Node.MethodName.AddChild, device);
-		device.CallDeferred(Device.MethodName.SetName, str);
+		device.CallDeferred(Device.MethodName.SetName, serial_number_str);
 		m_device_mutex.Lock();
 		m_device_dict.Add(serial_number, device);
         m_device_mutex.Unlock();
@@ -673,12 +660,9 @@ public partial class DeviceManager : Node3D
         m_devices = new_devices;
         // RemoveDevice changes m_device_dict while this foreach is walking over it, so the loop
         // ends with an InvalidOperationException once more than nothing is removed.
-        foreach (KeyValuePair<uint, Device> item in m_device_dict)
+        foreach (var (serial_num, _) in m_device_dict)
         {
             // No mutex needed, already contained in the RemoveDevice function
-            uint serial_num;
-            Device device;
-            (serial_num, device) = (item.Key, item.Value);
             RemoveDevice(serial_num);
         }
         m_device_mutex.Lock();
@@ -741,21 +725,15 @@ public partial class DeviceManager : Node3D
         m_device_mutex.Lock();
         if (m_ignore_device_names)
         {
-            foreach (KeyValuePair<uint, Device> item in m_device_dict)
+            foreach (var (_, device) in m_device_dict)
             {
-                uint serial;
-                Device device;
-                (serial, device) = (item.Key, item.Value);
                 device.SetName(SerialNumber.ToString(device.m_serial_number));
             }
         }
         else
         {
-            foreach (KeyValuePair<uint, Device> item in m_device_dict)
+            foreach (var (_, device) in m_device_dict)
             {
-                uint serial;
-                Device device;
-                (serial, device) = (item.Key, item.Value);
                 if (device.m_name is not null && device.m_name != string.Empty)
                 {
                     device.SetName(device.m_name);
@@ -787,11 +765,8 @@ public partial class DeviceManager : Node3D
         if (!m_heatmap_mode_active)
         {
             m_device_mutex.Lock();
-            foreach (KeyValuePair<uint, Device> item in m_device_dict)
+            foreach (var (_, device) in m_device_dict)
             {
-                uint serial;
-                Device device;
-                (serial, device) = (item.Key, item.Value);
                 // If using a custom color, the custom color must be placed back on top of the stack
                 if (device.m_settings.m_using_custom_color)
                 {
@@ -845,8 +820,8 @@ public partial class DeviceManager : Node3D
             // shape.
             if (m_global_settings.m_tag_model_path == "")
             {
-                mesh = (Mesh) new SphereMesh();
-                collision_shape = (Shape3D) new SphereShape3D();
+                mesh = new SphereMesh();
+                collision_shape = new SphereShape3D();
             }
             else 
             {
@@ -933,8 +908,7 @@ public partial class DeviceManager : Node3D
 
         var cdpNodeStatus = new CdpNodeStatusChange(data_item.GetData(), data_item.GetItemType());
 
-        // Status 1 means the device went inactive
-        if (cdpNodeStatus.mStatus == 1)
+        if (cdpNodeStatus.mStatus == CdpNodeStatusChange.STATUS__INACTIVE)
         {
             m_device_mutex.Lock();
             bool wasFound = m_device_dict.TryGetValue(cdpNodeStatus.mSerialNumber, out var device);
@@ -967,9 +941,7 @@ public partial class DeviceManager : Node3D
         if (m_pause_play.IsPaused())
             return;
 
-        // The trailing 0 is a version argument that only affects padding, which this path does not
-        // read.
-        var anchorStatus = new CdpAnchorStatus(data_item.GetData(), data_item.GetItemType(), 0); // Doesn't use the padding so don't worry about version number differences
+        var anchorStatus = new CdpAnchorStatus(data_item.GetData(), data_item.GetItemType());
         ParseAnchorStatusData(serial, anchorStatus);
     }
 
@@ -1100,9 +1072,6 @@ public partial class DeviceManager : Node3D
                 HandleDeviceSwitchedType(device, tag.mSerialNumber);
                 return;
             }
-            // This cast has no effect, because device keeps its declared type Device. The deferred
-            // calls are resolved by method name on the node.
-            device = (Tag)device;
             device.CallDeferred(Tag.MethodName.UpdatePosition, tag.mCoordinates.mX, tag.mCoordinates.mY, tag.mCoordinates.mZ, 
                                 tag.mQuality, tag.mAnchorsUsed);
             device.CallDeferred(Tag.MethodName.RestartTimer);
@@ -1208,11 +1177,8 @@ public partial class DeviceManager : Node3D
                 count += 1;
         }
         // Now the cached ones not active in the scene
-        foreach (var pair in m_device_settings_cache)
+        foreach (var (serial, settings) in m_device_settings_cache)
         {
-            uint serial;
-            DeviceSettings settings;
-            (serial, settings) = (pair.Key, pair.Value);
             if (!m_device_dict.ContainsKey(serial))
             {
                 var modelPath = settings.IsAnchor() ? settings.m_anchor_model_path : settings.m_tag_model_path;

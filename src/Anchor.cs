@@ -105,7 +105,7 @@ public partial class Anchor : Device
 
 		// CallDeferred delays SetColor to the next idle time of the main loop, so the color is
 		// applied there whichever code calls this method.
-		CallDeferred("SetColor", color, 0);
+		CallDeferred("SetColor", color, Colors.DEFAULT_PRIORITY);
 	}
 
 	private void SetDefaultLabelVisiblityBasedOnSettings()

@@ -164,9 +164,9 @@ public partial class BoundaryGrid : Node3D
 		// Calculate distance required to cover boundary grid minus
 		// the padding length.
 		/// The division by two is required, as the GridMap occupies two spaces
-		float x_size = (m_bounds[1] + PADDING - (m_bounds[0] - PADDING)) / (float)2;
-		float y_size = (m_bounds[3] + PADDING - (m_bounds[2] - PADDING)) / (float)2;
-		float z_size = (m_bounds[5] + PADDING - (m_bounds[4] - PADDING)) / (float)2;
+		float x_size = (m_bounds[1] + PADDING - (m_bounds[0] - PADDING)) / 2.0f;
+		float y_size = (m_bounds[3] + PADDING - (m_bounds[2] - PADDING)) / 2.0f;
+		float z_size = (m_bounds[5] + PADDING - (m_bounds[4] - PADDING)) / 2.0f;
 
 		return new Vector3(x_size, y_size, z_size);
 	}
@@ -181,9 +181,9 @@ public partial class BoundaryGrid : Node3D
 		// Calculate distance required to cover boundary grid minus
 		// the padding length.
 		/// The division by two is required, as the GridMap occupies two spaces
-		float x_size = (m_bounds[1] + PADDING - (m_bounds[0] - PADDING)) / (float)2;
-		float y_size = (m_bounds[3] + PADDING - (m_bounds[2] - PADDING)) / (float)2;
-		float z_size = (m_bounds[5] + PADDING - (m_bounds[4] - PADDING)) / (float)2;
+		float x_size = (m_bounds[1] + PADDING - (m_bounds[0] - PADDING)) / 2.0f;
+		float y_size = (m_bounds[3] + PADDING - (m_bounds[2] - PADDING)) / 2.0f;
+		float z_size = (m_bounds[5] + PADDING - (m_bounds[4] - PADDING)) / 2.0f;
 		ResizeWalls(x_size, y_size, z_size);
 
 		UpdateWallPositions();
@@ -377,7 +377,7 @@ public partial class BoundaryGrid : Node3D
 	{
 		// Padding cancels out for a symmetric pad. For example, max 6 and min -4 give (7 + (-5)) /
 		// 2 = 1. The midpoint is returned as a float because integer bounds can have a .5 middle.
-		return (max + PADDING + (min - PADDING)) / (float)2;
+		return (max + PADDING + (min - PADDING)) / 2.0f;
 	}
 
 	// Function for Getting Wall Rids

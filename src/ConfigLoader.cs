@@ -434,11 +434,11 @@ public partial class ConfigLoader : Node
             {
                 if (load_method == null)
                 {
-                    asset = (T)Godot.GD.Load<T>(running_path);
+                    asset = Godot.GD.Load<T>(running_path);
                 }
                 else
                 {
-                    asset = (T)load_method(running_path);
+                    asset = load_method(running_path);
                 }
                 m_asset_dict[asset_name] = asset;
             }

@@ -31,30 +31,30 @@ public partial class Gizmo : Node3D
 
 	private readonly List<Quaternion> Y_AXIS_ANGLES = [
 		new Quaternion(0, 1, 0, 1).Normalized(),
-		new Quaternion((float).5, (float).5, (float).5, (float).5).Normalized(),
+		new Quaternion(0.5f, 0.5f, 0.5f, 0.5f).Normalized(),
 		new Quaternion(1, 0, 1, 0).Normalized(),
-		new Quaternion((float).5, -(float).5, (float).5, -(float).5).Normalized()
+		new Quaternion(0.5f, -0.5f, 0.5f, -0.5f).Normalized()
 	];
 
 	private readonly List<Quaternion> NEGATIVE_Y_AXIS_ANGLES = [
 		new Quaternion(0, -1, 0, 1).Normalized(),
-		new Quaternion(-(float).5, -(float).5, (float).5, (float).5).Normalized(),
+		new Quaternion(-0.5f, -0.5f, 0.5f, 0.5f).Normalized(),
 		new Quaternion(1, 0, -1, 0).Normalized(),
-		new Quaternion((float).5, -(float).5, -(float).5, (float).5).Normalized()
+		new Quaternion(0.5f, -0.5f, -0.5f, 0.5f).Normalized()
 	];
 
 	private readonly List<Quaternion> Z_AXIS_ANGLES = [
 		new Quaternion(-1, 0, 0, 1).Normalized(),
-		new Quaternion(-(float).5, (float).5, (float).5, (float).5).Normalized(),
+		new Quaternion(-0.5f, 0.5f, 0.5f, 0.5f).Normalized(),
 		new Quaternion(0, 1, 1, 0).Normalized(),
-		new Quaternion(-(float).5, -(float).5, -(float).5, (float).5).Normalized()
+		new Quaternion(-0.5f, -0.5f, -0.5f, 0.5f).Normalized()
 	];
 
 	private readonly List<Quaternion> NEGATIVE_Z_AXIS_ANGLES = [
 		new Quaternion(1, 0, 0, 1).Normalized(),
-		new Quaternion((float).5, -(float).5, (float).5, (float).5).Normalized(),
+		new Quaternion(0.5f, -0.5f, 0.5f, 0.5f).Normalized(),
 		new Quaternion(0, 1, -1, 0).Normalized(),
-		new Quaternion((float).5, (float).5, -(float).5, (float).5).Normalized()
+		new Quaternion(0.5f, 0.5f, -0.5f, 0.5f).Normalized()
 	];
 
 	public override void _Ready()
@@ -113,14 +113,14 @@ public partial class Gizmo : Node3D
 				{
 					Vector3 newOrigin = CalculateNewPosition(axis, is_negative);
 
-					Quaternion newBasis = angles[ClosestCameraAngle(newOrigin, angles)];
+					Quaternion newRotation = angles[ClosestCameraAngle(newOrigin, angles)];
 
 					var perspective = m_camera.Projection == Camera3D.ProjectionType.Perspective;
-					var settings = new Camera3D.CameraSettings(newOrigin, newBasis, perspective);
+					var settings = new Camera3D.CameraSettings(newOrigin, newRotation, perspective);
 
 					// The check comes after the target is computed, so a click on the handle the
 					// camera already looks along ends here with no transition.
-					if (m_camera.Basis == new Basis(newBasis))
+					if (m_camera.Basis == new Basis(newRotation))
 					{
 						// Nothing to change here, don't waste player time on a camera transition
 						return;
@@ -235,11 +235,11 @@ public partial class Gizmo : Node3D
 	private Vector3 FindFocusPoint(Godot.Collections.Array<Rid> excluded_walls)
 	{
 		Vector2 center = m_camera.GetViewport().GetVisibleRect().Size / 2;
-		var dict = m_camera.RaycastFromCamera(center, true, false, 0, excluded_walls, 4000);
+		var hit = m_camera.RaycastFromCamera(center, true, false, 0, excluded_walls, 4000);
 
-		if (dict.Count > 0)
+		if (hit.Count > 0)
 		{
-			return dict["position"].As<Vector3>();
+			return hit["position"].As<Vector3>();
 		}
 
 		if (m_camera.m_center_is_visible)
@@ -247,9 +247,9 @@ public partial class Gizmo : Node3D
 			return m_center.Position;
 		}
 
-		Vector3 ro = m_camera.ProjectRayOrigin(center);
-		Vector3 rn = m_camera.ProjectRayNormal(center);
-		return ro + (rn * ro.DistanceTo(m_center.GlobalPosition));
+		Vector3 ray_origin = m_camera.ProjectRayOrigin(center);
+		Vector3 ray_normal = m_camera.ProjectRayNormal(center);
+		return ray_origin + (ray_normal * ray_origin.DistanceTo(m_center.GlobalPosition));
 	}
 
 	/// <summary>

@@ -143,21 +143,19 @@ public partial class MeasurementLine : MeshInstance3D {
         // build a basis where:
         // - Y points from start -> end (the CapsuleMesh's long axis)
         // - X and Z are perpendicular
-        Vector3 newZ = direction;
-
         // pick any vector not parallel to direction
-        Vector3 arbitrary = Mathf.Abs(newZ.Dot(Vector3.Up)) > 0.99f ? Vector3.Right : Vector3.Up;
+        Vector3 arbitrary = Mathf.Abs(direction.Dot(Vector3.Up)) > 0.99f ? Vector3.Right : Vector3.Up;
 
         // create orthonormal basis
-        Vector3 newX = newZ.Cross(arbitrary).Normalized();
+        Vector3 newX = direction.Cross(arbitrary).Normalized();
         // This vector takes the third column of the basis. It is perpendicular to both newX and
         // the direction.
-        Vector3 newY = newX.Cross(newZ).Normalized();
+        Vector3 newZ = newX.Cross(direction).Normalized();
 
-        // Columns are X, direction, then newY, so the mesh's local Y axis (the capsule's long
-        // axis) runs along start -> end. The result stays orthonormal because newX and newY are
+        // Columns are X, direction, then newZ, so the mesh's local Y axis (the capsule's long
+        // axis) runs along start -> end. The result stays orthonormal because newX and newZ are
         // both built perpendicular to direction.
-        Basis newBasis = new Basis(newX, newZ, newY);
+        Basis newBasis = new Basis(newX, direction, newZ);
         // GlobalPosition was set just above, so this line only replaces the rotation and keeps the
         // midpoint. For example, start (0,0,0) and end (0,4,0) give a midpoint of (0,2,0) and a
         // height of 4.

@@ -56,7 +56,7 @@ public partial class Object3D : Node3D, IFocusable
 		if (m_object_properties.m_type == ObjectType.Cdp)
 		{
 			material.Transparency = BaseMaterial3D.TransparencyEnum.AlphaDepthPrePass;
-			material.RenderPriority = 1;
+			material.RenderPriority = CdpObject.RENDER_PRIORITY;
 			material.CullMode = BaseMaterial3D.CullModeEnum.Disabled;
 		}
 		else if (m_object_properties.m_type != ObjectType.Image)

@@ -69,7 +69,7 @@ public partial class ObjectManager : Node3D
 			var objects = (JObject)json_data["objects"];
 			if (objects != null) 
 			{
-				Dictionary<String, ObjectProperties> object_dict = (objects).ToObject<Dictionary<String, ObjectProperties>>();
+				Dictionary<String, ObjectProperties> object_dict = objects.ToObject<Dictionary<String, ObjectProperties>>();
 				foreach (KeyValuePair<String, ObjectProperties> entry in object_dict)
 				{
 					String name = entry.Key;
@@ -122,9 +122,8 @@ public partial class ObjectManager : Node3D
 		// Load asset contents
 		if (properties.m_type == Object3D.ObjectType.Image) 
 		{
-			var (i_material, i_aspect_ratio, i_file_path) = CreateTextureFromImage(properties.m_file_path);
+			var (i_material, i_aspect_ratio, tracked_file_path) = CreateTextureFromImage(properties.m_file_path);
 			material = i_material;
-			var tracked_file_path = i_file_path;
 			if (material == null)
 			{
 				// Removal is deferred so it runs after the deferred add_child. The asset flag is
@@ -138,10 +137,7 @@ public partial class ObjectManager : Node3D
 		}
 		else if (properties.m_type == Object3D.ObjectType.Custom)
 		{
-			var (asset, success, file_path) = m_config_loader.LoadAsset<Mesh>(properties.m_file_path, path => m_config_loader.LoadGltfMesh(path));
-			var mesh = (Mesh)asset;
-			var loaded = (bool)success;
-			var tracked_file_path = (string)file_path;
+			var (mesh, loaded, tracked_file_path) = m_config_loader.LoadAsset<Mesh>(properties.m_file_path, path => m_config_loader.LoadGltfMesh(path));
 			if (!loaded || mesh == null)
 			{
 				CallDeferred("DeleteObject", name, true);
@@ -167,10 +163,7 @@ public partial class ObjectManager : Node3D
 		if (extension == ".dds" || extension == ".ktx")
 		{
 			// Load Asset Handler
-			var (asset, success, file_path_) = m_config_loader.LoadAsset<Texture2D>(file_path, path => ResourceLoader.Load<Texture2D>(path));
-			var texture = (Texture2D)asset;
-			var loaded = (bool)success;
-			var tracked_file_path = (string)file_path_;
+			var (texture, loaded, tracked_file_path) = m_config_loader.LoadAsset<Texture2D>(file_path, path => ResourceLoader.Load<Texture2D>(path));
 			if (!loaded)
 			{
 				return (null, -1f, "");
@@ -184,10 +177,7 @@ public partial class ObjectManager : Node3D
 		else 
 		{
 			// Load Asset Handler
-			var (asset, success, file_path_) = m_config_loader.LoadAsset<Image>(file_path, Image.LoadFromFile);
-			var image = (Image)asset;
-			var loaded = (bool)success;
-			var tracked_file_path = (string)file_path_;
+			var (image, loaded, tracked_file_path) = m_config_loader.LoadAsset<Image>(file_path, Image.LoadFromFile);
 			if (!loaded)
 			{
 				return (null, -1f, "");
@@ -309,7 +299,7 @@ public partial class ObjectManager : Node3D
 				shape = new BoxShape3D();
 				break;
 		}
-		obj.CallDeferred("UpdateMesh", (Mesh)mesh, (Shape3D)shape);
+		obj.CallDeferred("UpdateMesh", mesh, shape);
 	}
 
 	public String NextValidName(String name)

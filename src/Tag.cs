@@ -70,7 +70,7 @@ public partial class Tag : Device
         m_label.SetScale(m_devices.m_serial_number_size_scale);
 
         // Connect the signal for when the Area3D is clicked
-        ((Area3D)(((MeshInstance3D)m_mesh).GetNode("Area3D"))).Connect("input_event", new Callable(this, "OnClick"));
+        m_mesh.GetNode<Area3D>("Area3D").Connect("input_event", new Callable(this, "OnClick"));
 
         // Configure how the trail will affect the screen
         m_trail.Lifetime = m_settings.m_tag_trail_length; // Set the lifetime of the path. source: https://godotengine.org/qa/72010/godot-tutorial-trail-how-painting-trail
@@ -93,7 +93,7 @@ public partial class Tag : Device
         new_material.Set("albedo_color", m_current_color);
         m_trail.material = new_material;
 
-        SetColor(m_default_color, 0); // Set the location's color
+        SetColor(m_default_color, Colors.DEFAULT_PRIORITY); // Set the location's color
 
         // Set the default device serial number visibility state
         SetDefaultLabelVisiblityBasedOnSettings();
@@ -300,7 +300,7 @@ public partial class Tag : Device
         // If tag resumed, also set color to what it was before inactive if its default color indicates inactive
         if (m_default_color == Colors.INACTIVE)
         {
-            SetColor(Colors.TAG_ACTIVE, 0); 
+            SetColor(Colors.TAG_ACTIVE, Colors.DEFAULT_PRIORITY); 
         }
     }
 
@@ -397,12 +397,12 @@ public partial class Tag : Device
         {
             // Need to get the scale of the tag's mesh here since if auto scaling is on,
             // it is updated in the base class and may differ from the tag setting in the devices manager settings.
-            UpdateTrailScale(((MeshInstance3D)m_mesh).Scale.X);
+            UpdateTrailScale(m_mesh.Scale.X);
         }
         else
         {
             // Scale the mesh here since if auto scaling is off, is is not set in the base class.
-            ((MeshInstance3D)m_mesh).Scale = new Vector3( m_settings.m_tag_scale,  m_settings.m_tag_scale,  m_settings.m_tag_scale);
+            m_mesh.Scale = new Vector3( m_settings.m_tag_scale,  m_settings.m_tag_scale,  m_settings.m_tag_scale);
             // Reapplied every frame so that changes to the tag scale setting show up immediately.
             UpdateTrailScale(m_settings.m_tag_scale);
         }        

@@ -85,7 +85,7 @@ public partial class Camera3D : Godot.Camera3D
     public bool m_invert_vertical_rotation = false;
     float m_prev_window_height;
 
-    public int m_default_position_index = 2;
+    public int m_default_position_index = DEFAULT_POSITION_INDEX;
 
     [Signal] public delegate void m_updated_settings_signalEventHandler(int index, bool is_perspective);
 
@@ -142,8 +142,8 @@ public partial class Camera3D : Godot.Camera3D
 
     public void Load(string data)
     {
-        JObject JSON = JsonConvert.DeserializeObject<JObject>(data);
-        var camera_settings_json = JSON["camera_settings"];
+        JObject json_data = JsonConvert.DeserializeObject<JObject>(data);
+        var camera_settings_json = json_data["camera_settings"];
         if (camera_settings_json != null) {
             if (camera_settings_json["use_global_rotation"] != null) {
                 m_using_global_h_rotation = (bool)camera_settings_json["use_global_rotation"];
@@ -162,7 +162,7 @@ public partial class Camera3D : Godot.Camera3D
             }
         }
 
-        var render_settings_json = JSON["render_settings"];
+        var render_settings_json = json_data["render_settings"];
         if (render_settings_json != null) {
             if (render_settings_json["max_framerate"] != null) { 
                 SetMaxFramerate((int)render_settings_json["max_framerate"]); 
@@ -172,7 +172,7 @@ public partial class Camera3D : Godot.Camera3D
 
     string SaveViewerConfig()
     {
-        var JSON = new List<object>();
+        var cameras_json = new List<object>();
         for (int i = 0; i < m_camera_settings.Length; i++) {
             var camera_json = new {
                 index = i,
@@ -180,9 +180,9 @@ public partial class Camera3D : Godot.Camera3D
                 rotation = m_camera_settings[i].m_rotation,
                 perspective = m_camera_settings[i].m_perspective
             };
-            JSON.Add(camera_json);
+            cameras_json.Add(camera_json);
         }
-        return $"\"camera_settings\":{JsonConvert.SerializeObject(JSON)}" + 
+        return $"\"camera_settings\":{JsonConvert.SerializeObject(cameras_json)}" + 
             $",\"default_camera_postion\":{JsonConvert.SerializeObject(m_default_position_index)}";
     }
     void LoadViewerConfig(string data)
@@ -192,9 +192,9 @@ public partial class Camera3D : Godot.Camera3D
         DEFAULT_CAMERA_SETTINGS.CopyTo(m_camera_settings, 0);
         m_default_position_index = DEFAULT_POSITION_INDEX;
 
-        JObject JSON = JsonConvert.DeserializeObject<JObject>(data);
-        if (JSON != null) {
-            var camera_settings_json = JSON["camera_settings"];
+        JObject json_data = JsonConvert.DeserializeObject<JObject>(data);
+        if (json_data != null) {
+            var camera_settings_json = json_data["camera_settings"];
             if (camera_settings_json != null) {
                 var settings_list = camera_settings_json.Children().ToList();
                 if (settings_list != null) {

@@ -384,7 +384,7 @@ public partial class DeviceConfigPopup : Popup, IDeviceLinked {
                     m_panel.CreateAcceptDialog(
                         "Warning",
                         new Vector2I(200, 100),
-                        $"Model Vertex Count Exceeds {65536:n0},\nLoad Times May Increase",
+                        $"Model Vertex Count Exceeds {ConfigLoader.LARGE_VERTEX_COUNT:n0},\nLoad Times May Increase",
                         "Continue",
                         () => {
                             ImportMesh(path, !m_settings.IsAnchor());
@@ -458,7 +458,7 @@ public partial class DeviceConfigPopup : Popup, IDeviceLinked {
             // the default model, with an empty path, keeps the selection Clear leaves.
             if (model == model_path) {
                 // The index is the entry just added, because ItemCount already includes it.
-                m_model_asset_dropdown.Select((int)m_model_asset_dropdown.ItemCount - 1);
+                m_model_asset_dropdown.Select(m_model_asset_dropdown.ItemCount - 1);
                 m_model_browse_button.Visible = false;
             }
         }

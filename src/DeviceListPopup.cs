@@ -24,8 +24,8 @@ public partial class DeviceListPopup : Popup
         m_title_label.Text = "Device List";
         
         // Anchor List Box
-        var anchor_style = new VBoxContainer();
-        anchor_style.AddChild(m_panel.CreateLabel("Anchors", FONT_COLOR));
+        var device_lists_vbox = new VBoxContainer();
+        device_lists_vbox.AddChild(m_panel.CreateLabel("Anchors", FONT_COLOR));
         m_anchor_list = new ItemList();
         m_anchor_list.CustomMinimumSize = new Vector2(210, 140);
         // Picking an item both fills the serial label and moves the view to that device.
@@ -34,10 +34,10 @@ public partial class DeviceListPopup : Popup
             UpdateSerialLabel(m_anchor_list.GetItemText((int)idx));
             FocusDevice();
         };
-        anchor_style.AddChild(m_anchor_list);
+        device_lists_vbox.AddChild(m_anchor_list);
 
         // Tag List Box
-        anchor_style.AddChild(m_panel.CreateLabel("Tags", FONT_COLOR));
+        device_lists_vbox.AddChild(m_panel.CreateLabel("Tags", FONT_COLOR));
         m_tag_list = new ItemList();
         m_tag_list.CustomMinimumSize = new Vector2(210, 140);
         m_tag_list.ItemSelected += (idx) =>
@@ -45,13 +45,13 @@ public partial class DeviceListPopup : Popup
             UpdateSerialLabel(m_tag_list.GetItemText((int)idx));
             FocusDevice();
         };
-        anchor_style.AddChild(m_tag_list);
+        device_lists_vbox.AddChild(m_tag_list);
 
         // Active Button
-        var checkbox_style = new HBoxContainer();
+        var active_checkbox_hbox = new HBoxContainer();
         m_active_button = m_panel.CreateCheckBox(true);
-        checkbox_style.AddChild(m_active_button);
-        checkbox_style.AddChild(m_panel.CreateLabel("Filter Inactive", FONT_COLOR));
+        active_checkbox_hbox.AddChild(m_active_button);
+        active_checkbox_hbox.AddChild(m_panel.CreateLabel("Filter Inactive", FONT_COLOR));
 
         // Menu Buttons
         var info_btn = m_panel.CreateButton("Open Info Popup");
@@ -90,12 +90,12 @@ public partial class DeviceListPopup : Popup
 
         // Active button and menu buttons
         var active_menu_tree = new VBoxContainer();
-        active_menu_tree.AddChild(checkbox_style);
+        active_menu_tree.AddChild(active_checkbox_hbox);
         active_menu_tree.AddChild(m_button_background);
 
 
         var base_hbox = m_panel.CreateHBox(new Vector2(300, 300));
-        base_hbox.AddChild(anchor_style);
+        base_hbox.AddChild(device_lists_vbox);
         base_hbox.AddChild(active_menu_tree);
 
         m_panel.AddChild(base_hbox);

@@ -49,7 +49,7 @@ public partial class DeviceSearchBox : VBoxContainer
         string res = text.ToUpper();
         
         // Colons were automatically added by the program
-        if ((res.Length == 3 && res[2] == ':') || (res.Length == 6 && res[5] == ':'))
+        if ((res.Length == SerialNumber.FIRST_COLON_INDEX + 1 && res[SerialNumber.FIRST_COLON_INDEX] == ':') || (res.Length == SerialNumber.SECOND_COLON_INDEX + 1 && res[SerialNumber.SECOND_COLON_INDEX] == ':'))
         {
             m_prev_text = res;
             return;
@@ -67,23 +67,23 @@ public partial class DeviceSearchBox : VBoxContainer
         res = res.Replace(":", ""); // Remove Colons
 
         // Insert Colons
-        if (res.Length >= 3)
+        if (res.Length > SerialNumber.FIRST_COLON_INDEX)
         {
             // Colons come after every two chars, for example "AB12C" becomes "AB:12:C". The caret
             // moves past an inserted colon only when the colon lands before it.
-            res = res.Insert(2, ":");
-            if (cursor_pos > 2) cursor_pos++;
+            res = res.Insert(SerialNumber.FIRST_COLON_INDEX, ":");
+            if (cursor_pos > SerialNumber.FIRST_COLON_INDEX) cursor_pos++;
         }
-        if (res.Length >= 6)
+        if (res.Length > SerialNumber.SECOND_COLON_INDEX)
         {
-            res = res.Insert(5, ":");
-            if (cursor_pos > 5) cursor_pos++;
+            res = res.Insert(SerialNumber.SECOND_COLON_INDEX, ":");
+            if (cursor_pos > SerialNumber.SECOND_COLON_INDEX) cursor_pos++;
         }
 
         // Don't allow rest of the text to be written past the max length of the serial number.
-        if (res.Length > 10)
+        if (res.Length > SerialNumber.SERIAL_STRING_LENGTH)
         {
-            res = res.Remove(10);
+            res = res.Remove(SerialNumber.SERIAL_STRING_LENGTH);
         }
 
         m_text.Text = res;
@@ -125,7 +125,7 @@ public partial class DeviceSearchBox : VBoxContainer
         }
 
         // Don't show dropdown when it is empty OR the text has the max length.
-        m_dropdown.Visible = ((m_dropdown.ItemCount > 0) && (m_text.Text.Length < 10));
+        m_dropdown.Visible = ((m_dropdown.ItemCount > 0) && (m_text.Text.Length < SerialNumber.SERIAL_STRING_LENGTH));
     }
 
     // Checks if the colon exists in the inputted text by counting how many colons were in the previous text and the current text.

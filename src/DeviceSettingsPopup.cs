@@ -499,7 +499,7 @@ public partial class DeviceSettingsPopup : Popup
                     m_panel.CreateAcceptDialog(
                         "Warning",
                         new Vector2I(200, 100),
-                        $"Model Vertex Count Exceeds {65536:n0},\nLoad Times May Increase",
+                        $"Model Vertex Count Exceeds {ConfigLoader.LARGE_VERTEX_COUNT:n0},\nLoad Times May Increase",
                         "Continue",
                         () => { ImportMesh(path, is_tag:true); }
                     );
@@ -582,7 +582,7 @@ public partial class DeviceSettingsPopup : Popup
                     m_panel.CreateAcceptDialog(
                         "Warning",
                         new Vector2I(200, 100),
-                        $"Model Vertex Count Exceeds {65536:n0},\nLoad Times May Increase",
+                        $"Model Vertex Count Exceeds {ConfigLoader.LARGE_VERTEX_COUNT:n0},\nLoad Times May Increase",
                         "Continue",
                         () => { ImportMesh(path, is_tag:false); }
                     );
@@ -627,12 +627,12 @@ public partial class DeviceSettingsPopup : Popup
         device_color_header_label.AddThemeFontSizeOverride("font_size", HEADER_FONT_SIZE);
         right_column_3.AddChild(device_color_header_label);
         HBoxContainer device_color_container = m_panel.CreateHBox(new Vector2(300, 300), VERTICAL_SEPARATION);
-        Button clear_all_cdid_button = m_panel.CreateButton("Clear All CDP Color", () => {
+        Button clear_all_cdp_color_button = m_panel.CreateButton("Clear All CDP Color", () => {
             // Clears every packet-set colour and refreshes the UI in the same call.
             m_device_manager.ClearAllPacketColor(verbose: true);
         });
-        clear_all_cdid_button.SizeFlagsHorizontal = Control.SizeFlags.Fill;
-        device_color_container.AddChild(clear_all_cdid_button);
+        clear_all_cdp_color_button.SizeFlagsHorizontal = Control.SizeFlags.Fill;
+        device_color_container.AddChild(clear_all_cdp_color_button);
         right_column_3.AddChild(device_color_container);
         // An empty label adds spacing below the colour button at the end of the panel.
         right_column_3.AddChild(new Label());

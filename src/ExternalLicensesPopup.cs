@@ -63,8 +63,8 @@ public partial class ExternalLicensesPopup : Popup
         margin.AddThemeConstantOverride("margin_top", TEXT_VERTICAL_MARGIN);
         margin.AddThemeConstantOverride("margin_bottom", TEXT_VERTICAL_MARGIN);
         margin.AddThemeConstantOverride("margin_left", TEXT_HORIZONTAL_MARGIN);
-        StyleBox text_stylebox = new StyleBoxFlat();
-        ((StyleBoxFlat)text_stylebox).BgColor = Colors.MEDIUM_GREY;
+        StyleBoxFlat text_stylebox = new StyleBoxFlat();
+        text_stylebox.BgColor = Colors.MEDIUM_GREY;
         margin.AddThemeStyleboxOverride("normal", text_stylebox);
 
         text_panel.AddChild(margin);

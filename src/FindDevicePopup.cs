@@ -78,7 +78,7 @@ public partial class FindDevicePopup : Popup
 
         // A serial is accepted only when the text is exactly 10 characters long and that serial is
         // present in the device dictionary; anything else keeps the Find button disabled.
-        m_button.Disabled = ((text.Length != 10) || !m_devices.m_device_dict.ContainsKey(serial));
+        m_button.Disabled = ((text.Length != SerialNumber.SERIAL_STRING_LENGTH) || !m_devices.m_device_dict.ContainsKey(serial));
     }
 
     // Starts find device process.

@@ -235,7 +235,7 @@ public partial class Gizmo : Node3D
 	private Vector3 FindFocusPoint(Godot.Collections.Array<Rid> excluded_walls)
 	{
 		Vector2 center = m_camera.GetViewport().GetVisibleRect().Size / 2;
-		var hit = m_camera.RaycastFromCamera(center, true, false, 0, excluded_walls, 4000);
+		var hit = m_camera.RaycastFromCamera(center, true, false, 0, excluded_walls, Camera3D.FAR_DISTANCE);
 
 		if (hit.Count > 0)
 		{

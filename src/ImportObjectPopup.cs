@@ -457,7 +457,7 @@ public partial class ImportObjectPopup : Popup
 
                 // The vertex count is checked only for models. Images go straight to import.
                 if(m_prev_type_selected == (int)Object3D.ObjectType.Custom && m_config_loader.IsLargeVertexCount(path)){
-                    m_panel.CreateAcceptDialog("Warning", new Vector2I(200, 100), $"Model Vertex Count Exceeds {65536:n0},\nLoad Times May Increase", "Continue", () => {
+                    m_panel.CreateAcceptDialog("Warning", new Vector2I(200, 100), $"Model Vertex Count Exceeds {ConfigLoader.LARGE_VERTEX_COUNT:n0},\nLoad Times May Increase", "Continue", () => {
                         ImportAsset(path);
                     });
                     return;
@@ -817,7 +817,7 @@ public partial class ImportObjectPopup : Popup
         m_file_path_label.Text = Path.GetFileName(path);
 
         if(m_prev_type_selected == (int)Object3D.ObjectType.Image) {
-            (Material? image_file_texture, float image_time_stamp, string destination_string) = m_objects.CreateTextureFromImage(path);
+            (Material? image_file_texture, float image_aspect_ratio, string destination_string) = m_objects.CreateTextureFromImage(path);
             if(image_file_texture == null) {
                 m_submit_button.Disabled = true;
                 return;
@@ -831,7 +831,7 @@ public partial class ImportObjectPopup : Popup
             vis_image.m_object_properties.m_file_path = destination_string;
             // Same rule as a dropdown pick: the ratio sets X only while the scale is untouched.
             if(vis_image.Scale == Vector3.One) {
-                vis_image.Scale = new Vector3(image_time_stamp, 1, 1);
+                vis_image.Scale = new Vector3(image_aspect_ratio, 1, 1);
                 UpdateScaleTextboxes();
             }
             vis_image.SetColor(new Color(m_background_style.BgColor, VISUALIZATION_TRANSPARENCY), true, image_file_texture);

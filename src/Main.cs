@@ -212,13 +212,13 @@ public partial class Main : Node3D
 						return;
 					}
 					//if mouse pos is within navbar region, cancel
-					else if(m_navbar.Visible && eventMouseButton.Position.Y <= 23f)
+					else if(m_navbar.Visible && eventMouseButton.Position.Y <= Navbar.NAVBAR_HEIGHT)
 					{
 						return;
 					}
 
 					//check if anything was hit, deselect
-					var ray = m_camera.RaycastFromCamera(GetViewport().GetMousePosition(), true, false, 1u, null, 4000);
+					var ray = m_camera.RaycastFromCamera(GetViewport().GetMousePosition(), true, false, DEVICE_COLLISION_MASK, null, Camera3D.FAR_DISTANCE);
 					//ASSUMPTION: nothing clickable lies beyond the ray's termination distance of 4000, otherwise clicking it will deselect
 					//if nothing is hit, then deselect whatever there is
 					if (ray.Count == 0)

@@ -176,7 +176,7 @@ public partial class MessageWindow : Control
 		if (m_is_spam_limiting) {
 			int spam_id = limiter.TrySpam();
 
-			if (spam_id != -1) {
+			if (spam_id != SpamLimiter.IS_SPAM) {
 				Print($"({spam_id}) {message_text}", color);
 			}
 		} else {

@@ -400,7 +400,7 @@ public partial class Navbar : Control
         switch (id)
         {
             // network settings
-            case 0:
+            case EDIT_NETWORK_SETTINGS_CASE:
                 HideNavbar();
                 m_exclusive_popup_open = true;
                 Popup network_settings_popup = new NetworkSettingsPopup(m_network_manager, m_device_manager, m_message_window);
@@ -412,7 +412,7 @@ public partial class Navbar : Control
                 break;
 
             // network selection
-            case 1:
+            case EDIT_NETWORK_SELECTION_CASE:
                 HideNavbar();
                 m_exclusive_popup_open = true;
                 Popup network_selection_popup = new NetworkSelectionPopup(m_network_manager);
@@ -424,7 +424,7 @@ public partial class Navbar : Control
                 break;
 
             // user settings
-            case 2:
+            case EDIT_USER_SETTINGS_CASE:
                 HideNavbar();
                 m_exclusive_popup_open = true;
                 Popup user_settings_popup = new UserSettingsPopup(m_device_manager, m_camera, m_message_window);

@@ -36,8 +36,8 @@ public partial class UserSettingsPopup : Popup
 		
 
 		// ignore names
-		HBoxContainer ignore_names_vbox = m_panel.CreateHBox(new Vector2(300, 300), 15);
-		ignore_names_vbox.AddChild(m_panel.CreateLabel("Ignore Device Names: ", FONT_COLOR, HorizontalAlignment.Left));
+		HBoxContainer ignore_names_hbox = m_panel.CreateHBox(new Vector2(300, 300), 15);
+		ignore_names_hbox.AddChild(m_panel.CreateLabel("Ignore Device Names: ", FONT_COLOR, HorizontalAlignment.Left));
 		CheckBox ignore_names_check_box = m_panel.CreateCheckBox(m_device_manager.m_ignore_device_names);
 		// The expanding pad pushes the checkbox to the right edge so the checkboxes line up in a
 		// column across rows.
@@ -47,13 +47,13 @@ public partial class UserSettingsPopup : Popup
 			Alignment = BoxContainer.AlignmentMode.End
 		};
 		ignore_names_right_pad.AddChild(ignore_names_check_box);
-		ignore_names_vbox.AddChild(ignore_names_right_pad);
-		m_panel.AddChild(ignore_names_vbox);
+		ignore_names_hbox.AddChild(ignore_names_right_pad);
+		m_panel.AddChild(ignore_names_hbox);
 
 
 		// global view rotation
-		HBoxContainer global_rotate_vbox = m_panel.CreateHBox(new Vector2(300, 300), 15);
-		global_rotate_vbox.AddChild(m_panel.CreateLabel("Use Global Rotation Axis: ", FONT_COLOR, HorizontalAlignment.Left));
+		HBoxContainer global_rotate_hbox = m_panel.CreateHBox(new Vector2(300, 300), 15);
+		global_rotate_hbox.AddChild(m_panel.CreateLabel("Use Global Rotation Axis: ", FONT_COLOR, HorizontalAlignment.Left));
 		CheckBox global_rotate_check_box = m_panel.CreateCheckBox(m_camera.m_using_global_h_rotation);
 		HBoxContainer global_rotate_right_pad = new HBoxContainer
 		{
@@ -61,13 +61,13 @@ public partial class UserSettingsPopup : Popup
 			Alignment = BoxContainer.AlignmentMode.End
 		};
 		global_rotate_right_pad.AddChild(global_rotate_check_box);
-		global_rotate_vbox.AddChild(global_rotate_right_pad);
-		m_panel.AddChild(global_rotate_vbox);
+		global_rotate_hbox.AddChild(global_rotate_right_pad);
+		m_panel.AddChild(global_rotate_hbox);
 
 
 		// invert horizontal rotation
-		HBoxContainer invert_h_rot_vbox = m_panel.CreateHBox(new Vector2(300, 300), 15);
-		invert_h_rot_vbox.AddChild(m_panel.CreateLabel("Invert Horizontal Rotation: ", FONT_COLOR, HorizontalAlignment.Left));
+		HBoxContainer invert_h_rot_hbox = m_panel.CreateHBox(new Vector2(300, 300), 15);
+		invert_h_rot_hbox.AddChild(m_panel.CreateLabel("Invert Horizontal Rotation: ", FONT_COLOR, HorizontalAlignment.Left));
 		CheckBox invert_h_rot_checkbox = m_panel.CreateCheckBox(m_camera.m_invert_horizontal_rotation);
 		HBoxContainer invert_h_rot_right_pad = new HBoxContainer
 		{
@@ -75,12 +75,12 @@ public partial class UserSettingsPopup : Popup
 			Alignment = BoxContainer.AlignmentMode.End
 		};
 		invert_h_rot_right_pad.AddChild(invert_h_rot_checkbox);
-		invert_h_rot_vbox.AddChild(invert_h_rot_right_pad);
-		m_panel.AddChild(invert_h_rot_vbox);
+		invert_h_rot_hbox.AddChild(invert_h_rot_right_pad);
+		m_panel.AddChild(invert_h_rot_hbox);
 
 		// invert vertical rotation
-		HBoxContainer invert_v_rot_vbox = m_panel.CreateHBox(new Vector2(300, 300), 15);
-		invert_v_rot_vbox.AddChild(m_panel.CreateLabel("Invert Vertical Rotation: ", FONT_COLOR, HorizontalAlignment.Left));
+		HBoxContainer invert_v_rot_hbox = m_panel.CreateHBox(new Vector2(300, 300), 15);
+		invert_v_rot_hbox.AddChild(m_panel.CreateLabel("Invert Vertical Rotation: ", FONT_COLOR, HorizontalAlignment.Left));
 		CheckBox invert_v_rot_checkbox = m_panel.CreateCheckBox(m_camera.m_invert_vertical_rotation);
 		HBoxContainer invert_v_rot_right_pad = new HBoxContainer
 		{
@@ -88,12 +88,12 @@ public partial class UserSettingsPopup : Popup
 			Alignment = BoxContainer.AlignmentMode.End
 		};
 		invert_v_rot_right_pad.AddChild(invert_v_rot_checkbox);
-		invert_v_rot_vbox.AddChild(invert_v_rot_right_pad);
-		m_panel.AddChild(invert_v_rot_vbox);
+		invert_v_rot_hbox.AddChild(invert_v_rot_right_pad);
+		m_panel.AddChild(invert_v_rot_hbox);
 
 		// ignore unconfigured devices
-		HBoxContainer ignore_unconfigured_devices_vbox = new HBoxContainer();
-		ignore_unconfigured_devices_vbox.AddChild(m_panel.CreateLabel("Ignore Unconfigured Devices:", FONT_COLOR, HorizontalAlignment.Left));
+		HBoxContainer ignore_unconfigured_devices_hbox = new HBoxContainer();
+		ignore_unconfigured_devices_hbox.AddChild(m_panel.CreateLabel("Ignore Unconfigured Devices:", FONT_COLOR, HorizontalAlignment.Left));
 		CheckBox ignore_unconfigured_check_box = m_panel.CreateCheckBox(m_device_manager.GetIgnoreUnconfiguredDevices());
 		HBoxContainer ignore_unconfigured_devices_right_pad = new HBoxContainer
 		{
@@ -101,12 +101,12 @@ public partial class UserSettingsPopup : Popup
 			Alignment = BoxContainer.AlignmentMode.End
 		};
 		ignore_unconfigured_devices_right_pad.AddChild(ignore_unconfigured_check_box);
-		ignore_unconfigured_devices_vbox.AddChild(ignore_unconfigured_devices_right_pad);
-		m_panel.AddChild(ignore_unconfigured_devices_vbox);
+		ignore_unconfigured_devices_hbox.AddChild(ignore_unconfigured_devices_right_pad);
+		m_panel.AddChild(ignore_unconfigured_devices_hbox);
 
 		// limit spammed messages
-		HBoxContainer log_misc_nums_vbox = new HBoxContainer();
-		log_misc_nums_vbox.AddChild(m_panel.CreateLabel("Limit Spammed Messages:", FONT_COLOR, HorizontalAlignment.Left));
+		HBoxContainer spam_limit_hbox = new HBoxContainer();
+		spam_limit_hbox.AddChild(m_panel.CreateLabel("Limit Spammed Messages:", FONT_COLOR, HorizontalAlignment.Left));
 		CheckBox spam_limit_checkbox = m_panel.CreateCheckBox(m_message_window.m_is_spam_limiting);
 		HBoxContainer spam_limit_right_pad = new HBoxContainer
 		{
@@ -114,12 +114,12 @@ public partial class UserSettingsPopup : Popup
 			Alignment = BoxContainer.AlignmentMode.End
 		};
 		spam_limit_right_pad.AddChild(spam_limit_checkbox);
-		log_misc_nums_vbox.AddChild(spam_limit_right_pad);
-		m_panel.AddChild(log_misc_nums_vbox);
+		spam_limit_hbox.AddChild(spam_limit_right_pad);
+		m_panel.AddChild(spam_limit_hbox);
 
 		// print log viewer messages to terminal
-		HBoxContainer terminal_print_messages_vbox = new HBoxContainer();
-		terminal_print_messages_vbox.AddChild(m_panel.CreateLabel("Log Viewer Messages Externally:", FONT_COLOR, HorizontalAlignment.Left));
+		HBoxContainer terminal_print_messages_hbox = new HBoxContainer();
+		terminal_print_messages_hbox.AddChild(m_panel.CreateLabel("Log Viewer Messages Externally:", FONT_COLOR, HorizontalAlignment.Left));
 		CheckBox terminal_print_checkbox = m_panel.CreateCheckBox(m_message_window.m_is_printing_to_terminal);
 		HBoxContainer terminal_print_right_pad = new HBoxContainer
 		{
@@ -127,13 +127,13 @@ public partial class UserSettingsPopup : Popup
 			Alignment = BoxContainer.AlignmentMode.End
 		};
 		terminal_print_right_pad.AddChild(terminal_print_checkbox);
-		terminal_print_messages_vbox.AddChild(terminal_print_right_pad);
-		m_panel.AddChild(terminal_print_messages_vbox);
+		terminal_print_messages_hbox.AddChild(terminal_print_right_pad);
+		m_panel.AddChild(terminal_print_messages_hbox);
 
 		// auto hide message window
-		HBoxContainer auto_hide_message_window_vbox = m_panel.CreateHBox(new Vector2(300, 300), 15);
+		HBoxContainer auto_hide_message_window_hbox = m_panel.CreateHBox(new Vector2(300, 300), 15);
 		Label auto_hide_message_label = m_panel.CreateLabel("Auto Show/Hide Message Window:", FONT_COLOR, HorizontalAlignment.Left);
-		auto_hide_message_window_vbox.AddChild(auto_hide_message_label);
+		auto_hide_message_window_hbox.AddChild(auto_hide_message_label);
 		CheckBox message_window_auto_hide_check_box = m_panel.CreateCheckBox(m_message_window.GetIsAutoHideEnabled());
 		HBoxContainer auto_hide_message_right_pad = new HBoxContainer
 		{
@@ -141,16 +141,16 @@ public partial class UserSettingsPopup : Popup
 			Alignment = BoxContainer.AlignmentMode.End
 		};
 		auto_hide_message_right_pad.AddChild(message_window_auto_hide_check_box);
-		auto_hide_message_window_vbox.AddChild(auto_hide_message_right_pad);
-		m_panel.AddChild(auto_hide_message_window_vbox);
+		auto_hide_message_window_hbox.AddChild(auto_hide_message_right_pad);
+		m_panel.AddChild(auto_hide_message_window_hbox);
 
 		// color scheme dropdown
-		HBoxContainer color_scheme_vbox = m_panel.CreateHBox(new Vector2(300, 300), 15);
-		color_scheme_vbox.AddChild(m_panel.CreateLabel("UWB Heatmap Color Scheme: ", FONT_COLOR, HorizontalAlignment.Left));
+		HBoxContainer color_scheme_hbox = m_panel.CreateHBox(new Vector2(300, 300), 15);
+		color_scheme_hbox.AddChild(m_panel.CreateLabel("UWB Heatmap Color Scheme: ", FONT_COLOR, HorizontalAlignment.Left));
 
 		// The dropdown sits in its own row under the label instead of sharing the label's row.
-		HBoxContainer color_scheme_picker_vbox = m_panel.CreateHBox(new Vector2(300, 300), 15);
-		color_scheme_picker_vbox.Alignment = BoxContainer.AlignmentMode.Begin;
+		HBoxContainer color_scheme_picker_hbox = m_panel.CreateHBox(new Vector2(300, 300), 15);
+		color_scheme_picker_hbox.Alignment = BoxContainer.AlignmentMode.Begin;
 		OptionButton color_dropdown = new();
 
 		color_dropdown.AddItem("Green to Red", 0);
@@ -161,9 +161,9 @@ public partial class UserSettingsPopup : Popup
 		// ids 0, 1 and 2 given above.
 		color_dropdown.Selected = m_device_manager.m_heatmap_color_scheme;
 
-		color_scheme_picker_vbox.AddChild(color_dropdown);
-		m_panel.AddChild(color_scheme_vbox);
-		m_panel.AddChild(color_scheme_picker_vbox);
+		color_scheme_picker_hbox.AddChild(color_dropdown);
+		m_panel.AddChild(color_scheme_hbox);
+		m_panel.AddChild(color_scheme_picker_hbox);
 
 		// sliders
 		AddSliderRow("Message Window Font Size:", m_message_window.GetFontSizeString(), 
@@ -178,8 +178,8 @@ public partial class UserSettingsPopup : Popup
 			MAX_FRAMERATE_RANGE[0], MAX_FRAMERATE_RANGE[1], 1, ref m_max_framerate_textbox, Panel.INT_OR_FLOAT_REGEX);
 
 		// apply settings button
-		HBoxContainer vbox = m_panel.CreateHBox(new Vector2(300, 300), seperation: 25);
-		vbox.Alignment = BoxContainer.AlignmentMode.Center;
+		HBoxContainer apply_hbox = m_panel.CreateHBox(new Vector2(300, 300), seperation: 25);
+		apply_hbox.Alignment = BoxContainer.AlignmentMode.Center;
 
 		Button apply_settings_button = m_panel.CreateButton("Apply", () =>
 			ApplyUserPreferences(
@@ -198,8 +198,8 @@ public partial class UserSettingsPopup : Popup
 			));
 
 		apply_settings_button.SizeFlagsHorizontal = Control.SizeFlags.ShrinkCenter;
-		vbox.AddChild(apply_settings_button);
-		m_panel.AddChild(vbox);
+		apply_hbox.AddChild(apply_settings_button);
+		m_panel.AddChild(apply_hbox);
 	}
 
 	/// <summary>
@@ -229,7 +229,7 @@ public partial class UserSettingsPopup : Popup
 		m_device_manager.m_heatmap_color_scheme = color_scheme;
 
 		// save preferences to user preferences file (user_preferences.json)
-		m_device_manager.m_config_loader.SaveUserPreferences("user_preferences.json");
+		m_device_manager.m_config_loader.SaveUserPreferences(ConfigLoader.DEFAULT_USER_PREF_FILENAME);
 	}
 
 	/// <summary>

@@ -282,10 +282,7 @@ public partial class ConfigLoader : Node
                                         Path.Combine(EXECUTABLE_DIRECTORY, RUNNING_CONFIG_DIRECTORY));
 
             // Create Assets Directory If Needed
-            if (!Directory.Exists(Path.Combine(EXECUTABLE_DIRECTORY, RUNNING_CONFIG_DIRECTORY, ASSETS_DIRECTORY)))
-            {
-                Directory.CreateDirectory(Path.Combine(EXECUTABLE_DIRECTORY, RUNNING_CONFIG_DIRECTORY, ASSETS_DIRECTORY));
-            }
+            CreateRunningAssetsDirectory();
 
             // config.json Directory
             string viewer_config_json = File.ReadAllText(Path.Combine(EXECUTABLE_DIRECTORY, RUNNING_CONFIG_DIRECTORY, CONFIG_JSON_FILENAME));
@@ -312,10 +309,7 @@ public partial class ConfigLoader : Node
         {
             // The running folder may have been deleted above, so its assets directory is made
             // again for later saves
-            if (!Directory.Exists(Path.Combine(EXECUTABLE_DIRECTORY, RUNNING_CONFIG_DIRECTORY, ASSETS_DIRECTORY)))
-            {
-                Directory.CreateDirectory(Path.Combine(EXECUTABLE_DIRECTORY, RUNNING_CONFIG_DIRECTORY, ASSETS_DIRECTORY));
-            }
+            CreateRunningAssetsDirectory();
 
             // Clearing Viewer Configuration To Default
             foreach (Tuple<SaveFunction, LoadFunction> subscription in m_viewer_config_subscriptions)
@@ -461,6 +455,14 @@ public partial class ConfigLoader : Node
             m_message_window.Print("File at " + filename + " Does Not Exist", Colors.ERROR_MESSAGE_COLOR);
         }
         return (null, false, "");
+    }
+
+    private void CreateRunningAssetsDirectory()
+    {
+        if (!Directory.Exists(Path.Combine(EXECUTABLE_DIRECTORY, RUNNING_CONFIG_DIRECTORY, ASSETS_DIRECTORY)))
+        {
+            Directory.CreateDirectory(Path.Combine(EXECUTABLE_DIRECTORY, RUNNING_CONFIG_DIRECTORY, ASSETS_DIRECTORY));
+        }
     }
 
     private string GetFolderName(string path)

@@ -20,7 +20,6 @@ public partial class DeviceManager : Node3D
     // Used to collect moving average data in the case of heatmap mode being active
     public Dictionary<uint, MovingAverage> m_average_quality_data = new Dictionary<uint, MovingAverage>();
     public DeviceSettings m_global_settings = new DeviceSettings();
-    private static readonly List<int> ANCHOR_ROLES = new List<int> { 2, 3 }; // Fixed, seeder
     private HashSet<uint> m_unconfigured_device_serial_nums = new HashSet<uint>();
     private SensorData m_sensor_data = new SensorData();
 	private PackedScene m_anchor_scene;
